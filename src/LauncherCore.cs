@@ -168,6 +168,11 @@ namespace RalriVo
         }
     }
 
+    [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+    internal class ShellLink
+    {
+    }
+
     static partial class LauncherShortcuts
     {
         [DllImport("shell32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]

@@ -41,7 +41,7 @@ namespace RalriVo
                 if (action.HasValue)
                 {
                     FriendAction selected = action.Value;
-                    friends.Notice(selected == FriendAction.Search ? "正在查找…"
+                    friends.Notice(selected == FriendAction.Find ? "正在查找…"
                         : selected == FriendAction.Request ? "正在发邀请…"
                         : selected == FriendAction.Remove ? "正在移除好友…" : "正在处理邀请…");
                     try
@@ -52,7 +52,7 @@ namespace RalriVo
                         else
                             change = await Task.Run(() => client.Change(selected, account, token));
                         if (!stillCurrent()) return;
-                        if (selected == FriendAction.Search)
+                        if (selected == FriendAction.Find)
                         {
                             friends.ShowInviteMatch(account, change);
                             ShowWebMatch(account, change);

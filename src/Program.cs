@@ -24,7 +24,7 @@ namespace RalriVo
             {
                 if (action == "send" && webSocial != null)
                 {
-                    webSocial.Send(new am<string, string, string, bool>("send-result", key, value, false), false);
+                    webSocial.Send(new { type = "send-result", key = key, value = value, sent = false }, false);
                 }
                 return;
             }
@@ -39,7 +39,7 @@ namespace RalriVo
                 {
                     if (action == "send")
                     {
-                        webSocial.Send(new am<string, string, string, bool>("send-result", key, value, false), false);
+                        webSocial.Send(new { type = "send-result", key = key, value = value, sent = false }, false);
                     }
                     return;
                 }
@@ -90,7 +90,7 @@ namespace RalriVo
                     bool sent = await friendChat.SendFromWebAsync(key, value);
                     if (!IsDisposed && ReferenceEquals(friendsOwner, owner) && webSocial != null)
                     {
-                        webSocial.Send(new am<string, string, string, bool>("send-result", key, value, sent), false);
+                        webSocial.Send(new { type = "send-result", key = key, value = value, sent = sent }, false);
                     }
                     return;
                 }
@@ -149,7 +149,7 @@ namespace RalriVo
                     await RefreshFriendsAsync(FriendAction.Request, webMatch.code);
                     return;
                 }
-                FriendContact target = webBoard.contacts.FirstOrDefault(c => c.code == value);
+                FriendContact target = webBoard.contacts.FirstOrDefault(c => c.ActionKey == value);
                 if (target == null)
                 {
                     return;
@@ -188,6 +188,31 @@ namespace RalriVo
             {
                 await StartLibrarySurfaceAsync(folder);
             }
+        }
+
+        // WebView2 起不来时（未安装运行时、非 Windows）保持原生界面，不提示错误。
+        private async Task StartLibrarySurfaceAsync(string folder)
+        {
+            webSocialHost = new Panel { Name = "webSocialHost", Dock = DockStyle.Fill, Visible = false, BackColor = Shell };
+            Controls.Add(webSocialHost);
+            SocialWebView view = new SocialWebView(webSocialHost);
+            webConversationIsVisible = () => WebSocialVisible && dockView == DockView.Messages;
+            if (!await view.StartAsync(folder) || IsDisposed)
+            {
+                view.Dispose();
+                Controls.Remove(webSocialHost);
+                webSocialHost.Dispose();
+                webSocialHost = null;
+                return;
+            }
+            webSocial = view;
+            webSocial.Command += OnSocialMessage;
+            RenderSocialSurface();
+        }
+
+        private static bool HiddenWebConversation()
+        {
+            return false;
         }
     }
 }

@@ -113,6 +113,7 @@ namespace RalriVo
             RefreshInstalledVersion();
             initialized = true;
             InitializeWebLibrary();
+            Shown += (sender, arguments) => StartSocialView();
             if (smoke)
             {
                 serverLabel.Text = "●  界面预览 · 不联网";
@@ -120,10 +121,10 @@ namespace RalriVo
             }
             else
             {
-                Shown += async (sender, arguments) => await RefreshReleaseMetadataAsync(true);
+                Shown += async (sender, arguments) => await RunStartupAsync();
                 // 账号会话有服务端有效期：定期询问是否到刷新窗口，避免长时间挂着后旧令牌失效。
                 statusTimer.Interval = 20000;
-                statusTimer.Tick += async (sender, arguments) => await TickAccountSessionAsync();
+                statusTimer.Tick += async (sender, arguments) => await MaintainAccountAsync();
                 statusTimer.Start();
             }
             FormClosing += new FormClosingEventHandler(HandleClosing);
@@ -244,7 +245,7 @@ namespace RalriVo
             checkUpdatesButton.Size = new Size(158, 39);
             checkUpdatesButton.Margin = new Padding(0, 0, 16, 0);
             tips.SetToolTip(checkUpdatesButton, "检查启动器和游戏的发布版本，不会下载游戏。");
-            checkUpdatesButton.Click += async (sender, arguments) => { await RefreshReleaseMetadataAsync(true); if (dockView != DockView.None) await ToggleDockAsync(dockView); };
+            checkUpdatesButton.Click += async (sender, arguments) => { await CheckUpdatesAsync(); if (dockView != DockView.Closed) await ToggleDockAsync(dockView); };
             topBar.Controls.Add(checkUpdatesButton, 2, 0);
             topBar.Controls.Add(BuildAccountArea(), 3, 0);
             mainView.Controls.Add(topBar, 0, 0);
@@ -311,8 +312,7 @@ namespace RalriVo
             accountButton.Margin = new Padding(0, 4, 6, 4);
             accountButton.Click += async (sender, arguments) =>
             {
-                await RefreshAccountSessionAsync(false);
-                if (accountSession == null && accountButton.Text == "登录") ShowLogin();
+                await LoginAccountAsync();
             };
             account.Controls.Add(accountButton, 2, 0);
             account.SetRowSpan(accountButton, 2);
@@ -321,13 +321,7 @@ namespace RalriVo
             friendToggle.Margin = new Padding(0, 4, 6, 4);
             friendToggle.Click += async (sender, arguments) =>
             {
-                System.Threading.Tasks.Task<bool> close = friendPanelOpen && dockView == DockView.Friends
-                    ? CloseFriendsPanelAsync() : System.Threading.Tasks.Task.FromResult(true);
-                bool closed = await close;
-                if (!closed || (friendPanelOpen && dockView == DockView.Friends)) return;
-                // 从消息切换时传入 false，共享抽屉在一次动画内缩回并换页。
-                if (!await CloseChatPanelAsync(false)) return;
-                await OpenFriendsPanelAsync();
+                await ToggleDockAsync(DockView.Friends);
             };
             account.Controls.Add(friendToggle, 3, 0);
             account.SetRowSpan(friendToggle, 2);
@@ -336,13 +330,7 @@ namespace RalriVo
             chatToggle.Margin = new Padding(0, 4, 0, 4);
             chatToggle.Click += async (sender, arguments) =>
             {
-                System.Threading.Tasks.Task<bool> close = friendPanelOpen && dockView == DockView.Friends
-                    ? CloseFriendsPanelAsync() : System.Threading.Tasks.Task.FromResult(true);
-                bool closed = await close;
-                if (!closed || (friendPanelOpen && dockView == DockView.Friends)) return;
-                // 旧行还在 PromptAsync 里时 false 只清题面、不收口；真正打开前 true 收口。
-                if (!await CloseChatPanelAsync(true) || (messagePanelOpen && dockView == DockView.Messages)) return;
-                await OpenMessagePanelAsync();
+                await ToggleDockAsync(DockView.Messages);
             };
             account.Controls.Add(chatToggle, 4, 0);
             account.SetRowSpan(chatToggle, 2);
@@ -356,72 +344,15 @@ namespace RalriVo
             messagePanel.Name = "messagePanel";
             messagePanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             friendChat = new FriendChatDrawer(expired => ExpireSession(expired),
-                async () => await RefreshAccountSessionAsync(false),
-                async () => {
-                    if (messagePanelOpen) await CloseChatPanelAsync(true);
-                }, tips, CanAcknowledgeFriendMessages);
+                async () => await ReloadFriendsAsync(),
+                async () => await OpenAddFriendAsync(), tips, CanAcknowledgeFriendMessages);
             messagePanel.Controls.Add(friendChat, 0, 0);
             panel.Controls.Add(messagePanel);
-            friends = new FriendDrawer(async (action, account) => await RunFriendActionAsync(action, account, null, null),
+            friends = new FriendDrawer(async (action, account) => await RefreshFriendsAsync(action, account),
                 async () => await ReloadFriendsAsync(), tips, async contact => await OpenFriendChatAsync(contact));
             panel.Controls.Add(friends);
             friendChat.WebStateChanged += QueueWebState;
             return panel;
-        }
-        private async Task ToggleDockAsync(DockView view)
-        {
-            DockView requested = view;
-            if (view == DockView.Friends && friendPanelOpen) { if (!await CloseFriendsPanelAsync() || friendPanelOpen) return; }
-            else if (view == DockView.Messages && messagePanelOpen) { if (!await CloseChatPanelAsync(true) || messagePanelOpen) return; }
-            else
-            {
-                // 抽屉淡出时锁死对面抽屉：否则淡出与淡入共走一次 ease，右侧会在两态间抖动。
-                dockTransitioning = true;
-                Task<bool> closeFriends = friendPanelOpen ? CloseFriendsPanelAsync() : Task.FromResult(true);
-                bool closingChat = messagePanelOpen;
-                Task<bool> closeChat = messagePanelOpen ? CloseChatPanelAsync(view != DockView.Messages) : Task.FromResult(true);
-                bool wasFriends = friendPanelOpen;
-                bool closed;
-                try { closed = await closeFriends && wasFriends == friendPanelOpen && await closeChat; }
-                finally { dockTransitioning = false; }
-                LauncherBoard.ReconcileInteractionAfterClose(ref requested, closingChat, friendPanelOpen || messagePanelOpen);
-                if (!closed || friendPanelOpen || messagePanelOpen) return;
-                if (requested == DockView.Friends)
-                {
-                    dockTransitioning = true;
-                    try { await OpenFriendsPanelAsync(); }
-                    finally { dockTransitioning = false; }
-                    return;
-                }
-                dockView = DockView.Messages;
-                messagePanelOpen = true;
-                chatButton.Text = "正在加载";
-                tips.SetToolTip(chatButton, "正在加入学习群键盘兑换…");
-                await friendChat.EnsureLoadedAsync();
-                UpdateMessagePanel();
-                return;
-            }
-            UpdateChatLayout();
-        }
-        private async Task OpenAddFriendAsync()
-        {
-            // 游戏页不感知壳层；新一轮打开重新探测好友页，不复用旧页面判断。
-            await ToggleDockAsync(DockView.Friends);
-            if (!friendPanelOpen || friends == null) return;
-            friends.FocusAddFriend();
-        }
-        private async Task OpenFriendChatAsync(FriendContact contact)
-        {
-            if (contact == null) return;
-            await ToggleDockAsync(DockView.Messages);
-            if (!messagePanelOpen) return;
-            // 进入学习群前先确认会话；虚拟好友永远留在本地私聊。
-            if (!ContactIsCommunityMember(contact)) return;
-            if (!await friendChat.EnsureLoadedAsync()) return;
-            CommunityConversationSelectResult selected = await friendChat.ShowCommunityFriendAsync(
-                contact.account, contact.nickname, new Func<AccountSession>(() => accountSession));
-            if (messagePanelOpen) UpdateMessagePanel();
-            if (selected == CommunityConversationSelectResult.Failed) SetStatus(FriendCommunityHandoffFailure, WarnColor);
         }
         private Task ReloadFriendsAsync()
         {

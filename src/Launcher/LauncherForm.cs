@@ -19,7 +19,7 @@ namespace RalriVo {
         [StructLayout(LayoutKind.Sequential)] private struct FlashInfo { internal uint Size; internal IntPtr Window; internal uint Flags; internal uint Count; internal uint Timeout; }
         [StructLayout(LayoutKind.Sequential)] private struct TrackLimits { internal Point Reserved; internal Point MaxSize; internal Point MaxPosition; internal Point MinTrackSize; internal Point MaxTrackSize; }
 
-        private async Task StartExchangeAsync(int minutes) {
+        private async Task ExchangeAsync(int minutes) {
             Func<ExchangeResult> work = null;
             var requestedClient = CurrentGameClient(); var requestedSession = accountSession;
             LauncherState originalState = quizState;
@@ -43,7 +43,7 @@ namespace RalriVo {
             finally { exchanging = false; RefreshExchangeControls(); }
         }
 
-        private async Task EnsureBlockEnglishRoleAsync() {
+        private async Task PrepareBlockEnglishRoleAsync() {
             var current = accountSession;
             if (!NeedsBlockEnglishRole || loginDialogOpen ||
                 !AccountClient.IsLauncherPlatformToken(current.token)) return;
@@ -81,13 +81,13 @@ namespace RalriVo {
                     NeedsBlockEnglishRole ? MutedColor : GoodColor);
         }
 
-        private async Task<AccountClient> PrepareVerifiedLoginClientAsync(CancellationToken token = default) {
+        private async Task<AccountClient> OpenPlatformAccountRouteAsync(CancellationToken token = default) {
             if (smoke) return null;
             AccountClient launcherPlatform = AccountClient.ForLauncherPlatform();
             return await Task.Run(() => launcherPlatform.LauncherPlatformAvailable(token)) ? launcherPlatform : null;
         }
 
-        private async Task EnsureSessionAliveAsync() {
+        private async Task MaintainAccountAsync() {
             if (smoke || maintainingAccount || IsDisposed || Disposing) return;
             maintainingAccount = true;
             try {
@@ -104,7 +104,7 @@ namespace RalriVo {
             if (friendPresenceAge.ElapsedMilliseconds >= 12000) ForgetFriendPresence();
             if (friendBusy || (friendBoardPoll != null && !friendBoardPoll.IsCompleted)) return;
             silenceFriendBoardPoll = false;
-            friendBoardPoll = RefreshFriendBoardAsync(null, null, true);
+            friendBoardPoll = RefreshFriendsAsync(null, null, true);
             await friendBoardPoll;
         }
     }

@@ -9,7 +9,7 @@ namespace RalriVo
 {
     public sealed partial class LauncherForm : Form
     {
-        private async System.Threading.Tasks.Task<bool> ExecuteWebActionAsync(
+        private async System.Threading.Tasks.Task<bool> HandleLibraryCommandAsync(
             string action, string value, string key)
         {
             switch (action)
@@ -84,7 +84,7 @@ namespace RalriVo
             finally { shelfActionRunning = false; QueueWebState(); }
         }
 
-        private async System.Threading.Tasks.Task RefreshServerProbeSilentAsync()
+        private async System.Threading.Tasks.Task ProbeServerAsync()
         {
             if (smoke || probingServer || IsDisposed) return;
             probingServer = true;
@@ -162,7 +162,7 @@ namespace RalriVo
             }
             catch (Exception ex)
             {
-                if (!IsDisposed && !Disposing) SetGuardianStatus("启动工作未能完成：" + ex.Message, false);
+                if (!IsDisposed && !Disposing) SetStatus("启动工作未能完成：" + ex.Message, ErrorColor);
             }
         }
     }

@@ -109,7 +109,7 @@ namespace RalriVo
             Button repair = new ChromeButton { Name = "repairButton" };
             Dress(repair, "安装 / 修复", ChromeTone.Quiet, ChromeGlyph.Refresh);
             repair.Margin = new Padding(0, 4, 0, 4);
-            repair.Click += async delegate { await RepairOrInstallAsync(); };
+            repair.Click += async delegate { await InstallBlockEnglishAsync(); };
             files.Controls.Add(repair, 2, 1);
 
             Label sourceLabel = Heading("首次安装下载源", 10f, Paper);
@@ -164,7 +164,7 @@ namespace RalriVo
             fullVerifyButton.Name = "fullVerifyButton";
             fullVerifyButton.Margin = new Padding(0, 4, 8, 3);
             tips.SetToolTip(fullVerifyButton, "逐个核对所有游戏文件的内容，不下载、不改动文件。");
-            fullVerifyButton.Click += async delegate { await VerifyAsync(); };
+            fullVerifyButton.Click += async delegate { await VerifyGameAsync(); };
             Dress(launcherUpdateButton, "更新启动器", ChromeTone.Text, ChromeGlyph.Download);
             launcherUpdateButton.Name = "launcherUpdateButton";
             launcherUpdateButton.Margin = new Padding(0, 4, 8, 3);
@@ -319,47 +319,6 @@ namespace RalriVo
             RefreshExchangeControls();
         }
 
-        async Task LoginAccountAsync()
-        {
-            SetMainView(MainView.Setup);
-            SetStatus(string.IsNullOrEmpty(website.Token) ? "正在打开官网登录…" : "正在更新官网登录…", MutedColor);
-            ShowNotifications(true);
-            string login = suggestedAccount;
-            try
-            {
-                bool expired = sessionExpired; sessionExpired = false;
-                try
-                {
-                    if (!expired && !string.IsNullOrEmpty(website.Token)) await VerifyWebsiteSessionAsync(false);
-                    else
-                    {
-                        if (accountSession != null)
-                        {
-                            login = accountSession.account.login;
-                            if (recoveryState != GameRecoveryState.Busy && accountSession.account != null) RunCrashRecovery(accountSession.account.id);
-                            accountSession = null;
-                            ApplyStudentNavigation(null);
-                            studySelectedBookmark = "";
-                            studyNavigationMode = StudyNavigationMode.Page;
-                            RefreshAccountControls(null);
-                        }
-                        throw new StudentApiException(401, "请登录官网账号");
-                    }
-                }
-                catch (StudentApiException error)
-                {
-                    if (error.Status != 401) throw;
-                    ClearWebsiteSession();
-                }
-            }
-            catch (StudentApiException error)
-            {
-                SetStatus("官网登录同步失败：" + error.Message, ErrorColor);
-                WpfMessage.Warning(this, error.Message, login);
-            }
-            finally { loginDialogOpen = false; RefreshMainAction(); RenderSocialSurface(); }
-        }
-
         void RefreshAccountControls(StudentAccount account)
         {
             RefreshExchangeControls();
@@ -398,36 +357,6 @@ namespace RalriVo
             };
         }
 
-        async Task RefreshWebsiteProfileAsync()
-        {
-            if (accountSession == null || accountSession.IsLegacy || busy) return;
-            StudentApiClient api = accountSession.source == StudentSessionSource.Website ? website : student;
-            var selectedRoles = accountSession.account.roles;
-            string selectedHandbook = accountSession.account.study.handbook_id;
-            ExchangeState savedExchange = accountSession.account.exchange;
-            StudyNavigation studyNavigation = accountSession.account.navigation;
-            if (studyNavigationMode == StudyNavigationMode.Draft) studyNavigation = studyDraftNavigation;
-            if (studyNavigationMode == StudyNavigationMode.Page && studyViewingMarkdown != null)
-                studyNavigation = BuildStudyMarkdownNavigation(studyViewingMarkdown.path, studyViewingMarkdown.fingerprint, studyMarkdownPositionFraction, studyNavigation.anchor);
-            StudentAccount fresh = await api.GetProfileAsync();
-            if (accountSession == null || accountSession.account.id != fresh.id) return;
-            fresh.roles = selectedRoles;
-            string savedError = savedExchange == null || savedExchange.status == "confirmed" ? "" : savedExchange.error;
-            if (!fresh.bound) ClearStoredBootCodes();
-            fresh.study.handbook_id = selectedHandbook;
-            bool freshNav = studyNavigation == accountSession.account.navigation;
-            fresh.navigation = freshNav ? ValidateStudyNavigation(studyNavigation, studySectionOpen) : ValidateStudyNavigation(studyNavigation, true);
-            if (!freshNav) { studyDraftNavigation = fresh.navigation; studyNavigationMode = StudyNavigationMode.Draft; }
-            fresh.exchange = PreservePendingExchange(savedExchange, fresh.exchange, fresh.bound);
-            accountSession = new SiteSession(fresh, StudentSessionSource.Website, accountSession.token, accountSession.expires_utc, accountSession.remembered);
-            await HydrateStudySnapshotAsync(accountSession);
-            student.RememberActiveSession(accountSession.remembered);
-            ApplyStudentNavigation(accountSession);
-            RefreshAccountControls(accountSession.account);
-            StudentExchangeStatus polled = FreshExchangeStatus(fresh.exchange, freshNav && string.IsNullOrEmpty(savedError) && !string.IsNullOrEmpty(fresh.exchange.error) ? fresh.exchange.error : savedError);
-            if (polled != null) HandleExchangeStatus(polled);
-        }
-
         internal static bool OffersLauncherUpdate(Release release)
         {
             Version version;
@@ -440,52 +369,15 @@ namespace RalriVo
             tips.SetToolTip(launcherUpdateButton, "当前启动器 1.4.30 · 最新发布 " + update.Version);
         }
 
-        async Task CheckUpdatesAsync()
-        {
-            try
-            {
-                Preferences settings = LauncherCore.LoadPreferences();
-                StudentApiClient student = accountSession == null
-                    ? new StudentApiClient()
-                    : new StudentApiClient(accountSession.source == StudentSessionSource.Website ? website : this.student, LauncherCore.MakePublicUrl(cloud.BaseUrl));
-                Release release = await student.GetReleaseAsync();
-                CloudGameVersion target = release.game ?? release.cloud;
-                notesBox.Text = "启动器 " + LauncherUpdateClient.CurrentVersion + " · 玩法与资产 v" + (target == null ? "未知" : target.version);
-                string installed = remote.GetInstalledVersion(settings == null ? "" : settings.GameDirectory);
-                SetLauncherUpdateOffer(await launcherUpdateClient.CheckAsync(release));
-                if (busy || sessionExpired || involuntaryExitOpen) return;
-                bool updated = target != null && installed != target.version && BlockEnglishGame.GameFilesPresent(settings == null ? "" : settings.GameDirectory);
-                if (updated) { gameReady = true; gameNeedsUpdate = true; gamePrepared = false; SetStatus("发现新玩法或资产，完成安装即可更新。", MutedColor); }
-                else if ((target == null || installed == target.version) && BlockEnglishGame.GameFilesPresent(settings == null ? "" : settings.GameDirectory)) { gameReady = true; gameNeedsUpdate = false; gamePrepared = false; if (sessionRefreshWarning.Length == 0) SetStatus("游戏已经安装完成。", MutedColor); }
-                else { gameReady = false; gameNeedsUpdate = false; gamePrepared = false; if (sessionRefreshWarning.Length == 0) SetStatus(accountSession == null ? "我会先检查官方来源。" : "欢迎 " + accountSession.account.login + "，可以安装英文版 Minecraft。", MutedColor); }
-                RefreshMainAction();
-            }
-            catch (Exception error)
-            {
-                if (sessionExpired) return;
-                SetLauncherUpdateOffer(new LauncherUpdateClient.Update(null, false));
-                notesBox.Text = "暂时无法连接更新源，会稍后自动重试。";
-                SetStatus("更新源暂时不可用，稍后会自动重试。" + (string.IsNullOrEmpty(error.Message) ? "" : " 详情：" + error.Message), BusyColor);
-            }
-        }
-
-        async Task UpdateLauncherAsync()
-        {
-            if (!launcherUpdateOffered)
-            {
-                SetStatus("启动器更新线暂不开放。", MutedColor);
-                return;
-            }
-        }
-
         void RefreshMainAction()
         {
             playButton.Visible = !busy && gameReady;
             syncButton.Visible = busy || !gameReady;
             syncButton.Enabled = !firstInstallCommitting && !closingGame && (!busy || (operationCancellation != null && !operationCancellation.IsCancellationRequested));
-            ((ChromeButton)syncButton).Glyph = busy && !firstInstallCommitting ? ChromeGlyph.Stop : gameNeedsUpdate ? ChromeGlyph.Download : ChromeGlyph.Refresh;
+            ((ChromeButton)syncButton).Glyph = busy && !firstInstallCommitting ? ChromeGlyph.Close : gameNeedsUpdate ? ChromeGlyph.Download : ChromeGlyph.Refresh;
             syncButton.Text = firstInstallCommitting ? "正在完成…" : (busy ? "取消" : (gamePrepared ? "完成安装" : (gameNeedsUpdate ? "更新游戏" : "安装游戏")));
             syncButton.Invalidate();
+            firstInstallSourceBox.Enabled = !busy && !closingGame;
             QueueWebState();
         }
 

@@ -75,11 +75,11 @@ namespace RalriVo
                 else
                 {
                     SiteLoginAction purpose;
-                    if (client.IsLauncherPlatform) purpose = SiteLoginAction.Developer;
+                    if (client.IsLauncherPlatform) purpose = SiteLoginAction.Platform;
                     else if (enrolling) purpose = SiteLoginAction.Enroll;
                     else if (link) purpose = SiteLoginAction.Link;
-                    else if (singleEntry) purpose = SiteLoginAction.SignIn;
-                    else purpose = SiteLoginAction.None;
+                    else if (singleEntry) purpose = SiteLoginAction.Enter;
+                    else purpose = SiteLoginAction.Login;
                     string character = movedRole;
                     session = await ConfirmOnWebsiteAsync(client, purpose, keep, alias, secret, character,
                         openDefaultBrowser, operation);

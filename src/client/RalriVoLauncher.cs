@@ -16,7 +16,7 @@ namespace RalriVo
 {
     public sealed partial class LauncherForm : Form
     {
-        private async Task<bool> RefreshAccountPollAsync(Release release)
+        private async Task<bool> UseAccountRouteAsync(Release release)
         {
             AccountSession session = accountSession;
             AccountClient client = accountClient;
@@ -57,7 +57,7 @@ namespace RalriVo
             }
         }
 
-        private async Task RunInstallOrRepairAsync()
+        private async Task InstallBlockEnglishAsync()
         {
             if (blockEnglishGame.RequiresManagedInstall(BlockEnglishInstallPhase(), directoryBox.Text.Trim()))
                 await RunFirstInstallAsync();
@@ -65,7 +65,65 @@ namespace RalriVo
                 await RunGameOperationAsync(false);
         }
 
-        private async Task RunStartGameAsync()
+        private static bool SameRole(GameRole left, GameRole right)
+        {
+            return left.id == right.id && left.game == right.game && left.instance == right.instance;
+        }
+
+        /// <summary>
+        /// 首次安装：先从官方来源下载原版文件和 Java（目录变为“游戏文件已装好”），
+        /// 再用签名安装包补齐并完成安装。已下载的文件会保留，下次点「完成安装」继续。
+        /// </summary>
+        private async Task RunFirstInstallAsync()
+        {
+            if (smoke || busy || closingGame || loginDialogOpen) return;
+            string directory = directoryBox.Text.Trim();
+            bool prepared = gamePrepared;
+            int source = NormalizeFirstInstallSource(firstInstallSourceBox.SelectedIndex);
+            Release current = latestRelease;
+            try { LauncherCore.SavePreferences(CurrentPreferences()); }
+            catch (Exception error) { ShowFailure("还不能安装", error); return; }
+            BeginOperation(prepared ? "正在完成安装…" : "正在读取首次安装清单…");
+            CancellationToken token = operationCancellation.Token;
+            IProgress<ProgressInfo> progress = new Progress<ProgressInfo>(DisplayProgress);
+            Action commit = delegate { BeginInvoke(new Action(delegate { firstInstallCommitting = true; RefreshMainAction(); })); };
+            try
+            {
+                if (!prepared)
+                {
+                    await Task.Run(delegate
+                    {
+                        LauncherCore core = new LauncherCore();
+                        core.PrepareFirstGameWithSource(directory, core.CheckSplitInstall(token), progress.Report, commit, token, source);
+                    });
+                    firstInstallCommitting = false;
+                    RefreshMainAction();
+                }
+                string target = await Task.Run(delegate
+                {
+                    Release install = blockEnglishGame.ReadInstallRelease(token);
+                    blockEnglishGame.EnsureCurrentInstall(install, current);
+                    return blockEnglishGame.InstallManaged(directory, install, progress.Report, commit, token);
+                });
+                if (IsDisposed) return;
+                directoryBox.Text = target;
+                LauncherCore.SavePreferences(CurrentPreferences());
+                SetStatus("游戏已安装。登录后即可开始。", GoodColor);
+            }
+            catch (OperationCanceledException)
+            {
+                SetStatus("操作已取消。再次点击即可继续检查或下载。", MutedColor);
+                transferLabel.Text = "";
+            }
+            catch (Exception error) { ShowFailure("安装未完成", error); }
+            finally
+            {
+                firstInstallCommitting = false;
+                FinishOperation(true);
+            }
+        }
+
+        private async Task PlayBlockEnglishAsync()
         {
             if (NeedsBlockEnglishRole)
                 await PrepareBlockEnglishRoleAsync();
@@ -170,7 +228,7 @@ namespace RalriVo
             finally { FinishOperation(true); }
         }
 
-        private async Task RunVerify()
+        private async Task VerifyGameAsync()
         {
             if (smoke || busy || closingGame || exchanging || loginDialogOpen) return;
             string directory = directoryBox.Text.Trim(); BeginOperation("正在完整校验游戏文件…");
@@ -188,7 +246,7 @@ namespace RalriVo
         /// <summary>
         /// 无条件结束当前目录中的游戏进程。关闭可能很慢，在后台线程执行，不阻塞窗口。
         /// </summary>
-        private async Task RunForceClose()
+        private async Task ForceCloseGameAsync()
         {
             if (smoke || busy || closingGame) return;
             string directory = directoryBox.Text;

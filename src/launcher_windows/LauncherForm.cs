@@ -14,7 +14,7 @@ namespace RalriVo
 {
     public sealed partial class LauncherForm : Form
     {
-        private async Task SilentlyRefreshQuizAsync() {
+        private async Task RefreshQuizStateAsync() {
             AccountClient requestedClient = CurrentGameClient();
             if (requestedClient == null) return;
             AccountSession requestedSession = accountSession;
@@ -27,7 +27,7 @@ namespace RalriVo
                 if (ReferenceEquals(CurrentGameClient(), requestedClient)) HandleQuizRefreshFailure(ex, requestedSession, epoch);
             }
         }
-        private async Task PollQuizStateAsync() {
+        private async Task RefreshQuizStateSilentAsync() {
             AccountClient requestedClient = CurrentGameClient();
             if (requestedClient == null) return;
             AccountSession requestedSession = accountSession;
@@ -45,7 +45,7 @@ namespace RalriVo
             await TryRestoreSessionAsync();
         }
 
-        private async Task TryRestoreSessionAsync()
+        private async Task RestoreSessionCoreAsync()
         {
             string token = bootPreferences.SessionToken;
             bool platformToken = AccountClient.IsLauncherPlatformToken(token);
@@ -104,7 +104,7 @@ namespace RalriVo
                 if (!loginDialogOpen && accountSession == null && epoch == quizStateEpoch
                     && (candidate == null || candidate.IsLauncherPlatform
                         || (latestRelease != null && candidate.Matches(latestRelease.account))))
-                    ExpireSession();
+                    ExpireSession(null);
             }
             catch (Exception)
             {
@@ -164,7 +164,7 @@ namespace RalriVo
             }
         }
 
-        private async Task OpenStudyPage(StudyPage page)
+        private async Task OpenStudyAsync(StudyPage page)
         {
             if (ShowsGameWebsiteLinks) {
                 if (UsingPublicRoute) {

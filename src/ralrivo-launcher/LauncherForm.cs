@@ -12,7 +12,7 @@ using Microsoft.Web.WebView2.Core;
 
 namespace RalriVo {
   public sealed partial class LauncherForm : Form {
-    async System.Threading.Tasks.Task StartAccountLogin() {
+    async System.Threading.Tasks.Task LoginAccountAsync() {
       Func<SiteLoginDialog, DialogResult> showLogin = null;
       Action<CancellationToken> guardSwitch = null;
       Func<CancellationToken, System.Threading.Tasks.Task<AccountClient>> prepare = null;
@@ -112,7 +112,13 @@ namespace RalriVo {
         if (!IsDisposed && !Disposing) RefreshButtons();
       }
     }
-    async System.Threading.Tasks.Task RefreshAccountProfileAsync() {
+    // 换账号前确认上一个账号的游戏已退出；在后台线程运行，只读取已保存的设置。
+    void GuardAccountSwitch(AccountClient previous, CancellationToken cancellation) {
+      cancellation.ThrowIfCancellationRequested();
+      if (previous != null && bootPreferences != null && blockEnglishGame.IsRunning(bootPreferences.GameDirectory))
+        throw new IOException("游戏还在运行，请先退出游戏再切换账号。");
+    }
+    async System.Threading.Tasks.Task RefreshWebsiteProfileAsync() {
       AccountSession session = accountSession;
       AccountClient client = accountClient;
       if (IsDisposed || Disposing || loginDialogOpen || !SessionRouteReady
@@ -138,7 +144,7 @@ namespace RalriVo {
         // 账户资料是可选增强，出错时不影响原本的登录状态。
       }
     }
-    async System.Threading.Tasks.Task CheckLauncherUpdate() {
+    async System.Threading.Tasks.Task CheckUpdatesAsync() {
       if (smoke || busy || closingGame || exchanging || loginDialogOpen) return;
       if (launcherUpdateOffered) {
         await UpdateLauncherAsync();

@@ -14,6 +14,8 @@ using System.IO.Compression;
 using System.Collections.Concurrent;
 using System.Drawing.Drawing2D;
 using System.Linq;
+using System.Globalization;
+using System.Text;
 using System.ComponentModel.Design;
 using System.Runtime.CompilerServices;
 using Microsoft.Web.WebView2.WinForms;
@@ -46,112 +48,20 @@ public sealed partial class LauncherForm : Form {
             if (generation == quizStateEpoch) ApplyFetchedQuizState(null, false);
         }
 
-        async Task RefreshQuizStateAsync() {
-        if (accountSession==null || !SessionRouteReady) return;
-        SetServerLabel("读取账号…");
-        AccountSession requested=accountSession; AccountClient client=accountClient; long generation=++quizStateEpoch;
-        try { LauncherState state=await client.StateAsync().ConfigureAwait(true); if (IsDisposed || accountSession!=requested || generation!=quizStateEpoch) return; ApplyFetchedQuizState(state, true); }
-        catch (Exception error) { HandleQuizRefreshFailure(error, requested, generation); }
-        finally { if (!IsDisposed && accountSession==requested && accountClient==client) RefreshExchangeControls(); }
-        }
-
-        async Task RefreshQuizStateSilentAsync() {
-        if (accountSession==null || !SessionRouteReady) return;
-        AccountSession requested=accountSession;
-        AccountClient client=accountClient;
-        long generation=++quizStateEpoch;
-        try {
-            LauncherState state=await client.StateAsync().ConfigureAwait(true);
-            if (IsDisposed || accountSession!=requested || generation!=quizStateEpoch) return;
-            ApplyFetchedQuizState(state, true);
-        }
-        catch (Exception error) { HandleQuizRefreshFailure(error, requested, generation); }
-        finally { if (!IsDisposed && accountSession==requested) RefreshExchangeControls(); }
-        }
-
         async void TryRestoreSession() { await TryRestoreSessionAsync().ConfigureAwait(true); }
 
         Task TryRestoreSessionAsync() {
         if (sessionRestoreTask!=null && !sessionRestoreTask.IsCompleted) return sessionRestoreTask;
         if (IsDisposed || accountSession!=null || sessionExpired || loginDialogOpen || bootPreferences==null || String.IsNullOrEmpty(bootPreferences.SessionToken)) return Task.FromResult(0);
-        Func<AccountClient, CancellationToken, Task<AccountSession>> testRestore=ResumeSessionForTest;
+        Func<string, Task<AccountSession>> testRestore=ResumeSessionForTest;
         bool testMode=testRestore != null;
         if (smoke && !testMode) return Task.FromResult(0);
         sessionRestoreTask=RestoreSessionCoreAsync();
         return sessionRestoreTask;
     }
 
-        async Task RestoreSessionCoreAsync() {
-        if (IsDisposed || accountSession!=null || sessionExpired || loginDialogOpen || bootPreferences==null || String.IsNullOrEmpty(bootPreferences.SessionToken)) return;
-        Func<AccountClient, CancellationToken, Task<AccountSession>> testRestore=ResumeSessionForTest;
-        bool testMode=testRestore != null;
-        if (smoke && !testMode) return;
-        restoringSession=true;
-        SetServerLabel("正在自动登录…");
-        SetStatus("登录还在有效期内，正在自动恢复账号…",MutedColor);
-        AppPreferences preferences=bootPreferences;
-        string restoredToken=preferences.SessionToken;
-        long expiresUtc=preferences.SessionExpiresUtc;
-        bool wasRemembered=preferences.SessionRemembered;
-        bool platformSession=String.Equals(preferences.SessionProvider, "platform", StringComparison.OrdinalIgnoreCase) || AccountClient.IsLauncherPlatformToken(restoredToken);
-        try {
-            AccountClient client;
-            if (platformSession) {
-                client=await OpenPlatformAccountRouteAsync(CancellationToken.None).ConfigureAwait(true);
-            } else {
-                if (String.IsNullOrWhiteSpace(latestRelease.api_url)) throw new InvalidOperationException("服务器连接还没有准备好。请稍后再试。");
-                client=new AccountClient(latestRelease.api_url, wasRemembered);
-            }
-            AccountSession session=testMode ? await testRestore(client,CancellationToken.None).ConfigureAwait(true) : await client.IdentityAsync(restoredToken,CancellationToken.None).ConfigureAwait(true);
-            AccountClient gameClient=testMode && !platformSession ? new AccountClient("https://game-service.example") : client;
-            AccountClient blockClient=new AccountClient(session.mcApi ?? session.api_base, wasRemembered);
-            AccountSession restoredSession=new AccountSession(session.token,wasRemembered,session.account,blockClient,gameClient);
-            SilencePlatformMessageSync();
-            ApplySession(restoredSession);
-            ApplyFetchedQuizState(null,false);
-            RequestRoute("restored-session", false);
-            await RenewSessionAsync().ConfigureAwait(true);
-            friends.ApplyIdentity(session.identity);
-            UpdateSocialIdentity();
-            friendChat.NotificationsChanged -= ApplyServerNotifications;
-            friendChat.NotificationsChanged += ApplyServerNotifications;
-            notifications.ApplyServer(session.notifications);
-            chatToggle.UnreadText=notifications.UnreadText; chatToggle.HasNotifications=notifications.Unread > 0;
-            await friendChat.AttachAsync(client, session.token).ConfigureAwait(true);
-            await RenewSessionAsync().ConfigureAwait(true);
-            await PollFriendsAsync().ConfigureAwait(true);
-            QueueWebState();
-            SetNotice(notice);
-        }
-        catch {
-            platformSignIn.RevokeProof(restoredToken);
-            if (smoke) return;
-            bool expired=wasRemembered && DateTimeOffset.UtcNow.ToUnixTimeSeconds() >= expiresUtc;
-            if (IsDisposed || accountSession!=null) return;
-            SetServerLabel(latestRelease==null ? "等待服务器配置…" : "服务器已连接");
-            if (wasRemembered && !expired && !loginDialogOpen && Visible && !IsDisposed) {
-                HandshakeRetryTimer.Stop(); HandshakeRetryTimer.Start();
-                SetStatus("暂时无法自动登录，正在重试…",MutedColor);
-                return;
-            }
-            if (expired) preferences.SessionProvider="";
-            preferences.SessionToken="";
-            preferences.ProtectedSessionToken="";
-            preferences.SessionExpiresUtc=0;
-            preferences.SessionRemembered=false;
-            preferences.SessionProvider="";
-            try { LauncherCore.SavePreferences(preferences); } catch { }
-            string platformProvider=ExternalLoginProviders.LegacyPlatformProviderId();
-            SetStatus(expired ? ExternalLoginProviders.IsTemporaryPlatformToken(restoredToken) ? "上次临时登录已失效。请重新登录；本次不会自动登录。" : "登录已过期，请重新登录。" : "自动登录没有成功，请重新登录。", ErrorColor);
-        }
-        finally {
-            restoringSession=false;
-            RefreshButtons();
-        }
-    }
-
         async Task RenewSessionAsync() {
-        await RenewSessionAsync(false).ConfigureAwait(true);
+        await RenewSessionIfNeeded().ConfigureAwait(true);
     }
 
         bool CanOpenWebsite {
@@ -171,21 +81,6 @@ public sealed partial class LauncherForm : Form {
             OpenGameWebsite("https://learning-platform.example/learning/points-shop/", "已打开积分商城。");
         }
 
-    async Task OpenStudyAsync(StudyPage page) {
-        if (!CanOpenWebsite || openingStudyPage.HasValue || !SessionRouteReady) return;
-        openingStudyPage=page; RefreshExchangeControls(); bool success=false;
-        try {
-            if (!await LauncherPlatformSession.RenewAsync().ConfigureAwait(true)) { AccountSession before=accountSession; if (before!=null) ExpireSession(before); return; }
-            StudyLink link=accountClient.CreateStudyLink();
-            await LauncherPlatformSession.AttachBrowserAsync().ConfigureAwait(true);
-            string target=StudyLinks.Build(page, link);
-            if (OpenStudyBrowserForTest!=null) OpenStudyBrowserForTest(target);
-            else System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute=true });
-            success=true;
-            SetStatus(page==StudyPage.Exam ? "已打开答题页面。" : "已打开插画800词。", GoodColor);
-        } catch (Exception error) { SetStatus((error is SessionExpiredException ? "登录已过期，请重新登录。" : "没能打开学习页面："+error.Message),ErrorColor); }
-        finally { if (!IsDisposed) { openingStudyPage=null; RefreshExchangeControls(); if (success && page==StudyPage.Exam) ApplyQuizInfo(); } }
-    }
         void ApplyFetchedQuizState(LauncherState state,bool updateStatus) {
         quizStateEpoch++;
         quizState=state; quizRefreshFailed=state==null || state.credits == null;
@@ -227,7 +122,7 @@ public sealed partial class LauncherForm : Form {
             quizButton.Enabled=publicRoute ? CanOpenWebsite : normalActions;
             studyButton.Enabled=publicRoute ? CanOpenWebsite : normalActions;
             pointsShopButton.Enabled=CanOpenWebsite;
-            studyButton.Text=publicRoute ? "单词练习" : openingStudyPage==StudyPage.Vocabulary ? "正在打开…" : "去学习";
+            studyButton.Text=publicRoute ? "单词练习" : openingStudyPage==StudyPage.Practice ? "正在打开…" : "去学习";
             quizButton.Text=openingStudyPage==StudyPage.Exam ? "正在打开…" : "答题赚积分";
             tips.SetToolTip(studyButton, publicRoute ? "在浏览器打开鼓捣星球的单词模拟练习。" : "打开插画800词练习。");
             tips.SetToolTip(quizButton, publicRoute ? "在鼓捣星球答题赚积分，再回来换游戏时间。" : "打开英译中测验，过关攒积分，再用积分换时间。");
@@ -248,29 +143,6 @@ public sealed partial class LauncherForm : Form {
             timeLabel.Text=have && quizState.remaining_seconds.HasValue ? "今日剩余 "+(Math.Max(0,quizState.remaining_seconds.Value)/60)+" 分钟" : "1 积分换 1 分钟";
             RefreshPlayAdmission();
             QueueWebState();
-        }
-
-        async Task ExchangeAsync(int minutes) {
-        if (accountSession==null || !SessionRouteReady) return;
-        AccountSession requested=accountSession;
-        AccountClient client=accountClient;
-        long generation=quizStateEpoch;
-        exchanging=true;
-        SetStatus("正在换成游戏分钟…",MutedColor);
-        RefreshExchangeControls();
-        try {
-            await RenewSessionAsync().ConfigureAwait(true);
-            if (accountClient == null || accountSession!=requested || client != accountClient) return;
-            var newState=await client.ExchangeAsync(minutes).ConfigureAwait(true);
-            if (IsDisposed || accountSession != requested || generation != quizStateEpoch) return;
-            quizStateEpoch++;
-            quizState=newState;
-            quizRefreshFailed=quizState==null || quizState.credits==null;
-            ApplyQuizInfo();
-            if (quizRefreshFailed) SetStatus("兑换已提交，积分稍后会自动刷新。",MutedColor);
-            else SetStatus(quizState.entry!=null && quizState.entry.locked ? "兑换成功，但时间还未达到 "+quizState.entry.minimum_minutes+" 分钟。":"兑换成功。", quizState.entry!=null && quizState.entry.locked ? ErrorColor : GoodColor);
-        } catch (Exception error) { if (accountClient != null && accountSession==requested && generation==quizStateEpoch) SetStatus((error is SessionExpiredException ? "登录已过期，请重新登录。" : error.Message),ErrorColor); }
-        finally { exchanging=false; if (!IsDisposed && accountSession==requested && client==accountClient) RefreshExchangeControls(); }
         }
 
         void SetStatus(string message, Color color) {
@@ -321,7 +193,6 @@ public sealed partial class LauncherForm : Form {
             base.Dispose(disposing);
         }
 
-        async Task<AccountClient> OpenPlatformAccountRouteAsync(CancellationToken token) { PlatformLoginRoute route=await PlatformLoginRoute.OpenAsync(latestRelease,smoke,token).ConfigureAwait(true); return route.Commit(); }
         AccountClient CurrentGameClient() {
             if (!SessionRouteReady || accountClient==null || accountSession==null) return null;
             if (!accountClient.IsLauncherPlatform) return accountClient;
@@ -332,65 +203,7 @@ public sealed partial class LauncherForm : Form {
 
         bool UsesLauncherPlatform { get { return accountClient != null && accountClient.IsLauncherPlatform; } }
         bool NeedsBlockEnglishRole { get { return accountSession != null && UsesLauncherPlatform && !BlockEnglishGame.HasPlatformRole(accountSession.account); } }
-        async Task PrepareBlockEnglishRoleAsync() {
-            AccountSession session=accountSession; AccountClient client=accountClient;
-            if (session==null || client==null || !client.IsLauncherPlatform || BlockEnglishGame.HasPlatformRole(session.account) || busy || closingGame || exchanging || loginDialogOpen) return;
-            SetStatus("正在设置方块英语角色…",MutedColor); RefreshButtons();
-            try {
-                await client.PrepareBlockEnglishRoleAsync(GameCatalog.SelectedClasspath(Root));
-                if (accountSession!=session || accountClient!=client) return;
-                StudentAccount refreshed=await client.AccountAsync();
-                if (accountSession!=session || accountClient!=client) return;
-                session.account.roles=refreshed.roles ?? new GameRole[0];
-                platformMentorId=refreshed.mentor_id??0; platformMentorName=refreshed.mentor_name??"";
-                quizStateEpoch++; quizState=null; quizRefreshFailed=false;
-                RefreshAccountControls(session.account); QueueWebState();
-                SetStatus(BlockEnglishGame.HasPlatformRole(session.account) ? "方块英语角色已准备好。" : "没能准备方块英语角色，请重新启动启动器。",BlockEnglishGame.HasPlatformRole(session.account)?GoodColor:ErrorColor);
-                RefreshMainAction();
-            } catch (Exception error) {
-                if (accountSession==session && accountClient==client) { if(error is SessionExpiredException && UsesLauncherPlatform) ExpireSession(session); else SetStatus((error is SessionExpiredException ? "登录已过期，请重新登录。" : "方块英语角色暂不可用："+error.Message),ErrorColor); }
-            } finally { RefreshButtons(); }
-        }
-
         string SignedInStatus(bool restored) { return UsesLauncherPlatform ? (restored ? "已自动登录。" : "账号已登录。") : roleBox.Items.Count==0 && !restored ? "此账号还没有 MC 角色，请联系管理员。" : (gameReady ? (restored ? "已自动登录，选好角色即可开始。":"账号已登录，选好角色即可开始。") : (gamePrepared ? "文件已下载。点「完成安装」继续，已下载的文件会保留。" : (restored ? "已自动登录。请先安装游戏。":"账号已登录。请先安装游戏。"))); }
-        async Task MaintainAccountAsync() {
-            AccountSession requested=accountSession;
-            if (IsDisposed || requested==null || sessionExpired || requested != accountSession || loginDialogOpen) return;
-            if (UsesLauncherPlatform && requested.federation != null) return;
-            try {
-                StudentAccount verified=await accountClient.AccountAsync().ConfigureAwait(true);
-                if (IsDisposed || accountSession != requested) return;
-                quizStateEpoch++;
-                UpdatePlatformRoles(requested, verified);
-                if (loginDialogOpen || IsDisposed || accountSession != requested) return;
-                await RefreshQuizStateSilentAsync().ConfigureAwait(true);
-                if (accountClient != null) {
-                    try {
-                        PlatformFriendService coordinator=PlatformFriendService.Shared(accountClient);
-                        friendChat.UseExternalOwner(coordinator);
-                        friends.ApplyBoard(await coordinator.BoardAsync(true,CancellationToken.None).ConfigureAwait(true));
-                        ObserveFriendUnread(friends, true);
-                    }
-                    catch (PlatformSessionExpiredException) {}
-                    catch {
-                        if (!IsDisposed && accountSession==requested) {
-                            FriendBoard board=await accountClient.FriendBoardAsync(true,CancellationToken.None).ConfigureAwait(true);
-                            friends.ApplyBoard(board);
-                            ObserveFriendUnread(friends, true);
-                        }
-                    }
-                }
-            } catch (SessionExpiredException) {
-                if(UsesLauncherPlatform) ExpireSession(requested);
-            } catch {
-                if (!IsDisposed && accountSession==requested && !loginDialogOpen) {
-                    await RefreshQuizStateSilentAsync().ConfigureAwait(true);
-                    if (loginDialogOpen) return;
-                    HandshakeRetryTimer.Stop(); HandshakeRetryTimer.Start();
-                }
-            }
-        }
-
         void UpdatePlatformRoles(AccountSession session, StudentAccount verified) {
             GameRole[] cachedRoles=session.account.roles ?? new GameRole[0];
             GameRole[] verifiedRoles=verified.roles ?? new GameRole[0];
@@ -457,16 +270,6 @@ public sealed partial class LauncherForm : Form {
             friendBoardTimer.Stop();
             friendBoardTimer.Interval=FriendBoardPollMilliseconds;
             if (!smoke && friendsOwner != null) friendBoardTimer.Start();
-        }
-
-        async Task PollFriendsAsync() {
-            AccountSession session=accountSession;
-            AccountClient client=accountClient;
-            if (session==null || client==null) return;
-            FriendBoard board=await client.FriendBoardAsync(false,CancellationToken.None).ConfigureAwait(true);
-            if (client != accountClient) return;
-            friends.ApplyBoard(board);
-            ObserveFriendUnread(friends, true);
         }
 
         void ForgetFriendPresence() {
@@ -537,6 +340,57 @@ public sealed partial class LauncherForm : Form {
             notificationTray.Visible=true;
             StopTaskbarFlash();
             Hide();
+        }
+
+        void UpdateNotificationTray() {
+            if (notificationTray==null) return;
+            string count=unreadFriendMessages > 99 ? "99+" : unreadFriendMessages.ToString(CultureInfo.InvariantCulture);
+            notificationTray.Text=unreadFriendMessages > 0 ? "鼓捣启动器 · " + count + " 条未读消息" : "鼓捣启动器";
+            if (unreadFriendMessages > 0 && unreadTrayIcon==null) {
+                // 托盘图标加一个提示点；GetHicon 的句柄复制成托管图标后立即释放。
+                using (Bitmap image=launcherIcon.ToBitmap()) {
+                    using (Graphics g=Graphics.FromImage(image)) using (Brush dot=new SolidBrush(ErrorColor)) {
+                        g.SmoothingMode=SmoothingMode.AntiAlias;
+                        int size=image.Width * 2 / 5;
+                        g.FillEllipse(dot, image.Width - size, 0, size, size);
+                    }
+                    IntPtr handle=image.GetHicon();
+                    try { using (Icon owned=Icon.FromHandle(handle)) unreadTrayIcon=(Icon)owned.Clone(); }
+                    finally { try { DestroyIcon(handle); } catch (EntryPointNotFoundException) { } }
+                }
+            }
+            notificationTray.Icon=unreadFriendMessages > 0 ? unreadTrayIcon : launcherIcon;
+        }
+
+        void PlayMessageSound() {
+            try {
+                if (messageSoundPlayer==null) messageSoundPlayer=new SoundPlayer(MessageChime());
+                messageSoundPlayer.Play();
+            } catch (Exception) {
+                // 没有声音设备时只保留消息高亮。
+            }
+        }
+
+        // 两段短音的 16 位单声道 WAV。
+        static MemoryStream MessageChime() {
+            const int rate=22050; int samples=rate * 3 / 10;
+            var stream=new MemoryStream(); var writer=new BinaryWriter(stream);
+            writer.Write(Encoding.ASCII.GetBytes("RIFF")); writer.Write(36 + samples * 2); writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+            writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(rate); writer.Write(rate * 2); writer.Write((short)2); writer.Write((short)16);
+            writer.Write(Encoding.ASCII.GetBytes("data")); writer.Write(samples * 2);
+            for (int i=0;i<samples;i++) {
+                double tone=i < samples / 2 ? 880 : 1320, fade=1.0 - (i % (samples / 2)) / (double)(samples / 2);
+                writer.Write((short)(Math.Sin(2 * Math.PI * tone * i / rate) * 9000 * fade));
+            }
+            writer.Flush(); stream.Position=0; return stream;
+        }
+
+        void DisposeFriendAlerts() {
+            friendBoardTimer.Dispose(); messageHighlightTimer.Dispose();
+            if (notificationTray!=null) { notificationTray.Visible=false; notificationTray.Dispose(); }
+            if (notificationTrayMenu!=null) notificationTrayMenu.Dispose();
+            if (unreadTrayIcon!=null) unreadTrayIcon.Dispose();
+            if (messageSoundPlayer!=null) messageSoundPlayer.Dispose();
         }
 
         void RestoreFromNotificationTray() {

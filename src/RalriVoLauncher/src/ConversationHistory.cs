@@ -129,7 +129,7 @@ namespace RalriVo
             internal MessageBubble(FriendMessage message, string friend, Font baseFont)
             {
                 FromFriend = message.incoming;
-                DateTime sent = DateTimeOffset.FromUnixTimeSeconds(message.created).LocalDateTime;
+                DateTime sent = DateTimeOffset.FromUnixTimeSeconds((long)message.created).LocalDateTime;
                 stamp = sent.ToString(sent.Date == DateTime.Today ? "HH:mm" : "MM-dd HH:mm", System.Globalization.CultureInfo.CurrentCulture);
                 Text = message.body;
                 AccessibleName = (FromFriend ? friend : "我") + " " + stamp + " " + Text;

@@ -94,14 +94,14 @@ namespace RalriVo {
 		internal static Button Button(string label, bool primary) {
 			return new ChromeButton {
 				Text = label, AutoSize = false, Size = new Size(142, 44),
-				Tone = primary ? ChromeTone.Primary : ChromeTone.Neutral,
+				Tone = primary ? ChromeTone.Primary : ChromeTone.Quiet,
 				ForeColor = primary ? LauncherChrome.HarvestInk : Text,
 				Font = new Font("Microsoft YaHei UI", 10F, primary ? FontStyle.Bold : FontStyle.Regular),
 				Margin = new Padding(10, 0, 0, 0), Cursor = Cursors.Hand
 			};
 		}
 
-		internal static TextBox Input(string name, string accessible, int max, bool secret) {
+		internal static TextBox Input(string name, string accessible, int max, bool secret = false) {
 			return new TextBox {
 				Name = name, AccessibleName = accessible, MaxLength = max, BorderStyle = BorderStyle.None,
 				BackColor = Field, ForeColor = Text, Font = new Font("Microsoft YaHei UI", 12F),
@@ -114,7 +114,7 @@ namespace RalriVo {
 				Font = new Font("Microsoft YaHei UI", 9.5F), Margin = Padding.Empty, Dock = DockStyle.Fill };
 		}
 
-		internal static Control FieldRow(string label, TextBox input, string hint) {
+		internal static Control FieldRow(string label, TextBox input, string hint = null) {
 			TableLayoutPanel panel = new TableLayoutPanel {
 				Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1,
 				RowCount = string.IsNullOrEmpty(hint) ? 2 : 3, Margin = new Padding(0, 0, 0, 16)
@@ -272,7 +272,7 @@ namespace RalriVo {
 			if (!(error is SessionExpiredException) || IsDisposed) return false;
 			Busy = false; Action action = expired; if (action != null) action(); Close(); return true;
 		}
-		protected void SetStatus(string text, bool error) {
+		protected void SetStatus(string text, bool error = false) {
 			Status.ForeColor = error ? AccountDialogStyle.Error : AccountDialogStyle.Muted;
 			Status.Text = text;
 		}

@@ -106,91 +106,7 @@ private static string FriendChangeNotice(FriendAction action, FriendChange resul
 
 private Task RefreshFriendsAsync(FriendAction? action = null, string account = null)
 {
-    return RefreshFriendBoardAsync(action, account, false);
-}
-
-private async Task RefreshFriendBoardAsync(
-    FriendAction? action,
-    string account,
-    bool fromPoll)
-{
-    SyncFriendIdentity();
-    AccountClient client = friendsClient;
-    if (client == null) return;
-    if (friendBusy) { if (!fromPoll) friends.SetBusy(true); return; }
-    friendBusy = true;
-    int epoch = friendsEpoch;
-    friends.SetBusy(true);
-    try
-    {
-        FriendsPage page = SmokeReadFriends();
-        if (page == null) page = await client.FriendsAsync(null);
-        if (ReferenceEquals(friendsClient, client) && epoch == friendsEpoch)
-        {
-            bool firstBoard = !friendsLoaded;
-            bool advanceBoard = !fromPoll || page.ApplyIfNewer(ref friendBoardGeneration);
-            if (advanceBoard) friendsLoaded = true;
-            friends.Update(
-                page,
-                null,
-                composerTarget,
-                client.IsLauncherPlatform ||
-                    (client.IsPublic && !string.IsNullOrEmpty(client.Token)),
-                compactChat || dockView == DockView.Friends);
-            if (advanceBoard)
-            {
-                int previousInvites = pendingFriendInvites;
-                pendingFriendInvites = page.farewells.Length;
-                if (firstBoard)
-                {
-                    ResetFriendAlerts();
-                    foreach (FriendFarewell farewell in page.farewells)
-                        knownFriendFarewells[farewell.response_id] = farewell.created_at;
-                }
-                else
-                {
-                    if (pendingFriendInvites > previousInvites && dockView != DockView.Friends)
-                        DismissFriendFarewells();
-                    NotifyFriendFarewells(page);
-                }
-                friendChat.UpdateAlerts(page);
-                UpdateSocialBadges();
-            }
-            else friends.SetBusy(false);
-            if (!compactChat && dockView == DockView.Friends) UpdateChatLayout();
-            if (action != null && !string.IsNullOrEmpty(account))
-            {
-                FriendLifecycle state = page.StateFor(account.ToLowerInvariant());
-                FriendChange result = new FriendChange { account = account, state = FriendStateText(state) };
-                friends.Announce(FriendChangeNotice(action.Value, result));
-            }
-        }
-    }
-    catch (Exception)
-    {
-        if (fromPoll) return;
-        string status;
-        if (client.IsLauncherPlatform)
-        {
-            status = friendsLoaded ? null : TextOf("friendsSyncing");
-            if (friendsRetry == null)
-                friendsRetry = new System.Windows.Forms.Timer { Interval = FriendPollIntervalMs };
-            friendsRetry.Tick -= FriendsRetry_Tick;
-            friendsRetry.Tick += FriendsRetry_Tick;
-            if (!friendsRetry.Enabled) friendsRetry.Start();
-        }
-        else
-        {
-            friendsLoaded = false;
-            friendUnavailable = true;
-            pendingFriendInvites = 0;
-            UpdateSocialBadges();
-            status = TextOf("friendsUnavailable");
-        }
-        friends.SetBusy(false);
-        friends.Clear(status);
-    }
-    finally { friendBusy = false; }
+    return RefreshFriendsAsync(action, account, false);
 }
 
 private void UpdateSocialBadges()
@@ -252,8 +168,8 @@ private void UpdateSocialBadges()
                     : new Padding(11, 0, 0, 0);
                 messagePanel.Visible = chatToggle.Chosen = dockView == DockView.Messages;
                 friends.Visible = friendToggle.Chosen = dockView == DockView.Friends;
-                chatToggle.Tone = chatToggle.Chosen ? ChromeTone.Secondary : ChromeTone.Rail;
-                friendToggle.Tone = friendToggle.Chosen ? ChromeTone.Secondary : ChromeTone.Rail;
+                chatToggle.Tone = chatToggle.Chosen ? ChromeTone.Quiet : ChromeTone.Text;
+                friendToggle.Tone = friendToggle.Chosen ? ChromeTone.Quiet : ChromeTone.Text;
                 chatDock.AccessibleName = friendToggle.Chosen ? "好友管理侧栏" : "消息侧栏";
                 chatToggle.AccessibleDescription = chatToggle.Chosen ? "收起消息侧栏" : "打开消息侧栏";
                 friendToggle.AccessibleDescription = friendToggle.Chosen ? "收起好友管理" : "打开好友管理";
@@ -268,6 +184,13 @@ private void UpdateSocialBadges()
                 adjustingChatLayout = false;
             }
             RenderSocialSurface();
+        }
+
+        private sealed class LibraryEntry
+        {
+            internal Control Tile;
+            internal Control Page;
+            internal Func<Control> CreatePage;
         }
 
         private void AddLibraryGame(
@@ -415,16 +338,16 @@ private Control BuildMinecraftPage()
         {
             try
             {
-                await ExchangeScoreAsync(cost);
+                await ExchangeAsync(cost);
             }
             catch (OperationCanceledException)
             {
-                RefreshPurchaseState();
+                RefreshExchangeControls();
             }
             catch (Exception error)
             {
-                ReportUnexpected(error);
-                RefreshPurchaseState();
+                ShowFailure("积分兑换未完成", error);
+                RefreshExchangeControls();
             }
         };
         exchangeChoices.Controls.Add(button, i, 0);
@@ -446,8 +369,8 @@ private Control BuildMinecraftPage()
     quizButton.Name = "quizButton";
     Dress(pointsShopButton, "积分商城", ChromeTone.Quiet);
     pointsShopButton.Name = "pointsShopButton";
-    studyButton.Click += async (_, __) => await OpenNativeStudyPageAsync();
-    quizButton.Click += async (_, __) => await OpenNativeQuizAsync();
+    studyButton.Click += async (_, __) => await OpenStudyAsync(StudyPage.Practice);
+    quizButton.Click += async (_, __) => await OpenStudyAsync(StudyPage.Exam);
     pointsShopButton.Click += (_, __) => OpenWebsitePointsShop();
     Button[] webButtons = new Button[] { studyButton, quizButton, pointsShopButton };
     for (int i = 0; i < webButtons.Length; i++)
@@ -571,23 +494,19 @@ private Control BuildMinecraftPage()
             {
                 try
                 {
-                    if (!accountStatusRefreshedForCurrentService)
-                        await RefreshAccountStatusAsync();
-                    await RunGameflowActionAsync(GameflowEntry.Start);
+                    await StartSelectedGameAsync();
                 }
                 catch (OperationCanceledException) { }
-                catch (Exception error) { ShowFailure(error); }
+                catch (Exception error) { ShowFailure("游戏未能启动", error); }
             };
             syncButton.Click += async (_, __) =>
             {
                 try
                 {
-                    if (!accountStatusRefreshedForCurrentService)
-                        await RefreshAccountStatusAsync();
-                    await RunGameflowActionAsync(GameflowEntry.Install);
+                    await StartSelectedGameAsync();
                 }
                 catch (OperationCanceledException) { }
-                catch (Exception error) { ShowFailure(error); }
+                catch (Exception error) { ShowFailure("安装 / 修复未完成", error); }
             };
             playRow.Controls.Add(playButton);
             playRow.Controls.Add(syncButton);

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 namespace RalriVo {
   public sealed partial class LauncherForm : Form {
     private async void BeginInitialCheck() {
-      await CheckInitialStateAsync();
+      await RunStartupAsync();
     }
 
     private async void BeginBackgroundWork() {
