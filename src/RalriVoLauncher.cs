@@ -124,7 +124,7 @@ namespace RalriVo
                 Shown += async (sender, arguments) => await RunStartupAsync();
                 // 账号会话有服务端有效期：定期询问是否到刷新窗口，避免长时间挂着后旧令牌失效。
                 statusTimer.Interval = 20000;
-                statusTimer.Tick += async (sender, arguments) => await MaintainAccountAsync();
+                statusTimer.Tick += async (sender, arguments) => { await MaintainAccountAsync(); await ProbeServerAsync(); };
                 statusTimer.Start();
             }
             FormClosing += new FormClosingEventHandler(HandleClosing);

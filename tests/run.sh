@@ -5,6 +5,9 @@ set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 cd "$root"
 dotnet build -nologo -v q tests/RalriVo.Tests/RalriVo.Tests.csproj
+# The user32 stand-in the launcher's window code needs under Mono (see stubs/launcher.sh).
+bash stubs/launcher.sh --config-only
+export MONO_CONFIG="$root/stubs/.run/mono-config"
 bash stubs/start.sh stop
 xvfb-run -a -s "-screen 0 1600x1000x24" dotnet test --no-build -nologo tests/RalriVo.Tests/RalriVo.Tests.csproj --filter "Category=Offline"
 bash stubs/start.sh "$root/src/bin/Debug/net48/RalriVo.exe"

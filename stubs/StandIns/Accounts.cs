@@ -17,6 +17,7 @@
 //
 // Control, for tests or a person (https://privovex.example/stand-in/..., JSON bodies, "student" = a login above):
 //   GET  state                                                  students, sessions, relations, live tickets
+//   POST reset                                                  back to the seeded state above
 //   POST expire   {"student":"alice"} or {"token":"..."}        those sessions expire now
 //   POST student  {"student":"alice","credits":5,"minutes":30,"online":true}   sets points, minutes left, presence
 //   POST friend   {"from":"bob","to":"alice","action":"request|accept|decline|cancel|remove"}   acts as "from"
@@ -112,8 +113,12 @@ static class Accounts
     static int nextStudent = 1000, nextRole = 100;
     static long nextMessage;
 
-    static Accounts()
+    static Accounts() { Seed(); }
+
+    // The seeded state above; POST /stand-in/reset puts it back.
+    static void Seed()
     {
+        Sites.Clear(); Students.Clear(); Sessions.Clear(); Relations.Clear(); Questions.Clear(); Setups.Clear(); Tickets.Clear();
         Site alice = NewSite("alice", "a11ce0a11ce0a11c", "小艾 Alice", "alice01", "ALCE2345");
         Site bob = NewSite("bob", "b0bb0bb0bb0bb0b0", "阿博 Bob", "bob02", "BXBY6789");
         Site carol = NewSite("carol", "ca401ca401ca401c", "卡洛 Carol", "carol03", "CRLX3456");
@@ -234,6 +239,7 @@ static class Accounts
 
         var control = app.MapGroup("/stand-in").RequireHost("privovex.example");
         control.MapGet("/state", () => { lock (Gate) return Ok(State()); });
+        control.MapPost("/reset", () => { lock (Gate) { Seed(); return Ok(new { reset = true }); } });
         control.MapPost("/expire", Open((body, _) =>
         {
             string token = Text(body, "token"), name = Text(body, "student");

@@ -49,6 +49,16 @@ namespace RalriVo.Tests {
             task.GetAwaiter().GetResult();
         }
 
+        // Acts on a dialog the launcher shows modally: a WinForms timer ticks inside the dialog's loop.
+        internal static void OnDialog<T>(Func<T, bool> act) where T : Form {
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += delegate {
+                T dialog = Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible);
+                if (dialog != null && act(dialog)) { timer.Stop(); timer.Dispose(); }
+            };
+            timer.Start();
+        }
+
         internal static T Find<T>(Control root, string name) where T : Control {
             return (T)root.Controls.Find(name, true).Single();
         }
