@@ -19,7 +19,7 @@
 //   GET  state                                                  students, sessions, relations, live tickets
 //   POST reset                                                  back to the seeded state above
 //   POST expire   {"student":"alice"} or {"token":"..."}        those sessions expire now
-//   POST student  {"student":"alice","credits":5,"minutes":30,"online":true}   sets points, minutes left, presence
+//   POST student  {"student":"alice","credits":5,"minutes":30,"online":true,"nickname":"…"}   sets points, minutes left, presence, 鼓捣星球 nickname
 //   POST friend   {"from":"bob","to":"alice","action":"request|accept|decline|cancel|remove"}   acts as "from"
 //   POST chat     {"from":"bob","to":"alice","body":"hello"}     "from" sends a message to a friend
 using System.Security.Cryptography;
@@ -258,6 +258,7 @@ static class Accounts
             if (student == null && site == null) return Error(404, "no_student", "no such student");
             if (body.TryGetProperty("online", out var online) && site != null)
                 site.Seen = online.ValueKind == JsonValueKind.True ? DateTime.MaxValue : DateTime.MinValue;
+            if (site != null) site.Nickname = Text(body, "nickname") ?? site.Nickname;
             if (student != null)
             {
                 student.Credits = Number(body, "credits") ?? student.Credits;
