@@ -40,13 +40,16 @@ namespace RalriVo.Tests {
         }
 
         [Fact]
-        public void TopBarShowsTheServerStatusWithSignedInPlayers() {
+        public void TopBarShowsTheServerStatusWithPlayersInGame() {
             StandIn.Reset();
             Ui.FreshAppData();
             Ui.Run(delegate {
                 using (LauncherForm form = StandIn.OpenLauncher()) {
                     Assert.Equal("●  服务器在线  ·  0 人", Text(form, "serverLabel"));
                     StandIn.SignIn(form, "alice");
+                    // alice enters the game: the account tunnel asks for her ticket.
+                    var role = (GameRole)Ui.Find<ComboBox>(form, "roleBox").SelectedItem;
+                    new AccountClient(Ui.Get<Release>(form, "latestRelease").account).Ticket(Ui.Get<AccountSession>(form, "accountSession").token, role.id);
                     Ui.Call(form, "ProbeServerAsync");
                     Assert.Equal("●  服务器在线  ·  1 人", Text(form, "serverLabel"));
                 }
