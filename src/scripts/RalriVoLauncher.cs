@@ -230,8 +230,6 @@ public sealed partial class LauncherForm : Form {
                 if (IsDisposed || accountClient == null) return;
                 try {
                     await PollFriendsAsync().ConfigureAwait(true);
-                    if (IsDisposed || accountClient == null) return;
-                    RescheduleFriendPoll(true);
                 } catch {
                     if (!IsDisposed && accountClient != null) RescheduleFriendPoll(false);
                 }
