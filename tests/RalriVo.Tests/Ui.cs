@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -15,15 +16,26 @@ namespace RalriVo.Tests {
     // Runs launcher code the way Application.Run does: on one STA thread with the WinForms
     // synchronization context, so awaits come back to the window's thread.
     static class Ui {
-        internal static void Run(Action body) {
-            Exception failure = null;
-            var thread = new Thread(delegate() {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                try { body(); } catch (Exception error) { failure = error; }
-            });
+        // Mono's WindowsFormsSynchronizationContext posts to a control made on the first thread that used it,
+        // so every body runs on one STA thread that lives as long as the test run.
+        static readonly BlockingCollection<Action> Bodies = StartWorker();
+
+        static BlockingCollection<Action> StartWorker() {
+            var bodies = new BlockingCollection<Action>();
+            var thread = new Thread(delegate() { foreach (Action next in bodies.GetConsumingEnumerable()) next(); }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            thread.Join();
+            return bodies;
+        }
+
+        internal static void Run(Action body) {
+            Exception failure = null;
+            var done = new ManualResetEventSlim();
+            Bodies.Add(delegate {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                try { body(); } catch (Exception error) { failure = error; } finally { done.Set(); }
+            });
+            done.Wait();
             if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
         }
 
