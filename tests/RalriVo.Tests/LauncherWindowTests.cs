@@ -44,13 +44,13 @@ namespace RalriVo.Tests {
         // WebView2 does not start under Mono: the launcher tries it with the window and keeps its native view.
         [Fact, Trait("Category", "Offline")]
         public void WebViewThatCannotStartLeavesTheNativeView() {
-            string appData = Ui.FreshAppData();
+            Ui.FreshAppData();
             Ui.Run(delegate {
                 SocialWebPackage.Register();
                 using (var form = new LauncherForm(false)) {
                     form.Show();
-                    string loader = Path.Combine(appData, "SocialView", "loader");
-                    Ui.Until(() => Directory.Exists(loader) && form.Controls.Find("webSocialHost", false).Length == 0, "the web view attempt");
+                    // StartLibrarySurfaceAsync sets webConversationIsVisible first and drops webSocialHost when the start fails.
+                    Ui.Until(() => Ui.Get<object>(form, "webConversationIsVisible") != null && Ui.Get<object>(form, "webSocialHost") == null, "the web view attempt");
                     Assert.Null(Ui.Get<object>(form, "webSocial"));
                     Assert.True(Ui.Find<Control>(form, "nativeViewport").Visible);
                     Assert.True(Ui.Find<Control>(form, "mainView").Visible);
