@@ -350,10 +350,15 @@ namespace RalriVo
                 dialog.ShowNewFolderButton = true;
                 if (Directory.Exists(directoryBox.Text)) dialog.SelectedPath = directoryBox.Text;
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                directoryBox.Text = dialog.SelectedPath;
-                RefreshInstalledVersion();
-                SetStatus(gameReady ? "已找到游戏，可以开始。" : gamePrepared ? "文件已下载。点「完成安装」继续，已下载的文件会保留。" : gameNeedsUpdate ? "已找到游戏，请先更新。" : "这个目录没有已安装的游戏，仍可在此安装。", MutedColor);
+                UseGameDirectory(dialog.SelectedPath);
             }
+        }
+
+        // What choosing a folder in the picker does: read the folder's state and say what it holds.
+        private void UseGameDirectory(string directory) {
+            directoryBox.Text = directory;
+            RefreshInstalledVersion();
+            SetStatus(gameReady ? "已找到游戏，可以开始。" : gamePrepared ? "文件已下载。点「完成安装」继续，已下载的文件会保留。" : gameNeedsUpdate ? "已找到游戏，请先更新。" : "这个目录没有已安装的游戏，仍可在此安装。", MutedColor);
         }
 
         private InstallPhase BlockEnglishInstallPhase() {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -13,17 +14,26 @@ using Xunit;
 
 namespace RalriVo.Tests {
     // Runs launcher code the way Application.Run does: on one STA thread with the WinForms
-    // synchronization context, so awaits come back to the window's thread.
+    // synchronization context, so awaits come back to the window's thread. Mono's context posts through
+    // one control made on the first thread that uses it, so every test runs on that same thread.
     static class Ui {
-        internal static void Run(Action body) {
-            Exception failure = null;
-            var thread = new Thread(delegate() {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                try { body(); } catch (Exception error) { failure = error; }
-            });
+        static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+
+        static Ui() {
+            var thread = new Thread(delegate() { foreach (Action body in Work.GetConsumingEnumerable()) body(); }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            thread.Join();
+        }
+
+        internal static void Run(Action body) {
+            Exception failure = null;
+            using (var done = new ManualResetEventSlim()) {
+                Work.Add(delegate {
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                    try { body(); } catch (Exception error) { failure = error; } finally { done.Set(); }
+                });
+                done.Wait();
+            }
             if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
         }
 
