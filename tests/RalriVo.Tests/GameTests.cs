@@ -7,9 +7,9 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using RalriVo.FirstInstall;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using RalriVo.FirstInstall;
 using Xunit;
 
 namespace RalriVo.Tests {
@@ -70,9 +70,12 @@ namespace RalriVo.Tests {
             Assert.Equal("已安装", Text(form, "versionLabel"));
         }
 
+        static string VersionOf(string manifest) {
+            return (string)((System.Collections.Generic.Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(manifest))["version"];
+        }
+
         static string InstalledVersion(string folder) {
-            return (string)((System.Collections.Generic.Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(
-                File.ReadAllText(Path.Combine(folder, ".installed-release.json"))))["version"];
+            return VersionOf(File.ReadAllText(Path.Combine(folder, ".installed-release.json")));
         }
 
         // The processes started from here (game stand-in, account tunnel, launcher update) whose command line holds `marker`.
@@ -130,7 +133,7 @@ namespace RalriVo.Tests {
                     Assert.Equal("暂时连不上方块英语，请检查网络后重试。 | 启动器 1.4.30 · 游戏另外安装", refused);
                 }
                 using (LauncherForm form = StandIn.OpenLauncher()) {
-                    string version = (string)((System.Collections.Generic.Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(ChannelFile("release.json")))["version"];
+                    string version = VersionOf(ChannelFile("release.json"));
                     Click(form, "settingsButton");
                     string shown = null;
                     ClickIntoDialog(form, "diagnosticsButton", "版本与诊断", dialog => {
