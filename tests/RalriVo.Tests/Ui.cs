@@ -14,10 +14,9 @@ using Xunit;
 
 namespace RalriVo.Tests {
     // Runs launcher code the way Application.Run does: on one STA thread with the WinForms
-    // synchronization context, so awaits come back to the window's thread.
+    // synchronization context, so awaits come back to the window's thread. Mono's context posts through
+    // one control made on the first thread that uses it, so every test runs on that same thread.
     static class Ui {
-        // Mono's WindowsFormsSynchronizationContext posts to a control made on the first thread that used it,
-        // so every body runs on one STA thread that lives as long as the test run.
         static readonly BlockingCollection<Action> Bodies = StartWorker();
 
         static BlockingCollection<Action> StartWorker() {
