@@ -34,7 +34,6 @@ namespace RalriVo
         private static readonly Color MutedColor = Pale;
         private static readonly Color GoodColor = Signal;
         private static readonly Color ErrorColor = LauncherChrome.Danger;
-        private static readonly Color WarnColor = Amber;
         private static readonly Color MainColor = Paper;
         private static readonly Color FieldColor = LauncherChrome.Inset;
         private static readonly Color BackgroundColor = Shell;
