@@ -190,7 +190,7 @@ namespace RalriVo
             }
         }
 
-        // WebView2 起不来时（未安装运行时、非 Windows）保持原生界面，不提示错误。
+        // WebView2 起不来时（未安装运行时）保持原生界面，不提示错误。
         private async Task StartLibrarySurfaceAsync(string folder)
         {
             webSocialHost = new Panel { Name = "webSocialHost", Dock = DockStyle.Fill, Visible = false, BackColor = Shell };

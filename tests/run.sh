@@ -5,7 +5,7 @@ set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 cd "$root"
 dotnet build -nologo -v q tests/RalriVo.Tests/RalriVo.Tests.csproj
-# The user32 stand-in the launcher's window code needs under Mono (see stubs/launcher.sh).
+# The user32/dwmapi/uxtheme stand-in the launcher's window code needs under Mono (see stubs/launcher.sh).
 bash stubs/launcher.sh --config-only
 export MONO_CONFIG="$root/stubs/.run/mono-config"
 bash stubs/start.sh stop

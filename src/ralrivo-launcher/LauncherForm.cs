@@ -153,11 +153,13 @@ namespace RalriVo {
       BeginOperation("正在检查启动器更新…");
       CancellationToken token = operationCancellation.Token;
       try {
+        Task<Release> gameRelease = GetPublicReleaseAsync();
         LauncherUpdateClient.Update update = await Task.Run(delegate {
           return new LauncherUpdateClient().Check(token);
         });
         if (IsDisposed || Disposing) return;
         token.ThrowIfCancellationRequested();
+        SetRelease(await gameRelease);
         SetLauncherUpdateOffer(update);
         SetStatus(launcherUpdateOffered
           ? "发现启动器新版 " + update.Version + "。点「更新启动器」。"

@@ -354,7 +354,7 @@ public sealed partial class LauncherForm : Form {
                     }
                     IntPtr handle=image.GetHicon();
                     try { using (Icon owned=Icon.FromHandle(handle)) unreadTrayIcon=(Icon)owned.Clone(); }
-                    finally { try { DestroyIcon(handle); } catch (EntryPointNotFoundException) { } }
+                    finally { DestroyIcon(handle); }
                 }
             }
             notificationTray.Icon=unreadFriendMessages > 0 ? unreadTrayIcon : launcherIcon;

@@ -354,13 +354,7 @@ static class Accounts
         string login = Text(body, "login"), password = Text(body, "password") ?? "";
         var student = Students.FirstOrDefault(student => string.Equals(student.Login, login, StringComparison.OrdinalIgnoreCase));
         if (student == null) return Error(403, "bad_password", "账号或密码不对。");
-        if (body.TryGetProperty("first", out var first) && first.ValueKind == JsonValueKind.True)
-        {
-            if (student.Password != null) return Error(409, "password_set", "这个账号已经设置过密码，请用已有账号登录。");
-            if (password.Length < 6) return Error(400, "password_short", "密码至少 6 位。");
-            student.Password = password;
-        }
-        else if (student.Password == null || student.Password != password) return Error(403, "bad_password", "账号或密码不对。");
+        if (student.Password == null || student.Password != password) return Error(403, "bad_password", "账号或密码不对。");
         return Ok(SessionView(NewSession(false, student, null, null, Flag(body, "remember"))));
     }
 

@@ -1,5 +1,5 @@
-/* Stands in for the few user32.dll calls the launcher makes, for runs under Mono on Linux/X11
- * (mapped in by stubs/launcher.sh through Mono's dllmap; the launcher's own code is unchanged).
+/* Stands in for the few user32.dll, dwmapi.dll and uxtheme.dll calls the launcher makes, for runs under
+ * Mono on Linux/X11 (mapped in by stubs/launcher.sh through Mono's dllmap; the launcher's own code is unchanged).
  * Without a window manager there is no foreground window, so the top-most mapped top-level window
  * counts as the foreground one; a Mono form's handle is the first child of its top-level X window.
  * FlashWindowEx sets or clears the X urgency hint, which `xprop WM_HINTS` shows. */
@@ -75,3 +75,25 @@ int FlashWindowEx(FlashInfo *info) {
 unsigned int GetDpiForWindow(void *window) { (void)window; return 96; }
 
 int DestroyIcon(void *icon) { (void)icon; return 1; }
+
+/* DWMWA_USE_IMMERSIVE_DARK_MODE (20, and 19 on older builds) becomes the X property _GTK_THEME_VARIANT that
+ * X window managers read for a dark title bar. Caption colours have no X counterpart: E_INVALIDARG. */
+int DwmSetWindowAttribute(void *window, int attribute, const int *value, int size) {
+    Display *x = open_display();
+    Window top;
+    if (!x || !window || !value || size != (int)sizeof(int)) return (int)0x80070057;
+    if (attribute != 20 && attribute != 19) return (int)0x80070057;
+    top = top_level(x, (Window)(uintptr_t)window);
+    if (!top) return (int)0x80070057;
+    if (*value) XChangeProperty(x, top, XInternAtom(x, "_GTK_THEME_VARIANT", False), XInternAtom(x, "UTF8_STRING", False),
+                                8, PropModeReplace, (const unsigned char *)"dark", 4);
+    else XDeleteProperty(x, top, XInternAtom(x, "_GTK_THEME_VARIANT", False));
+    XFlush(x);
+    return 0;
+}
+
+/* With no window manager drawing a caption there is no caption icon to hide: E_NOTIMPL. */
+int SetWindowThemeAttribute(void *window, int type, const void *options, int size) {
+    (void)window; (void)type; (void)options; (void)size;
+    return (int)0x80004001;
+}

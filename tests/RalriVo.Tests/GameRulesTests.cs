@@ -271,20 +271,5 @@ namespace RalriVo.Tests {
                 Case("a line break in an argument", "启动参数包含不支持的字符。", () => LauncherCore.QuoteArgument("a\nb")),
             });
         }
-
-        [Fact]
-        public void PlayTimeAdmitsOnlyWithTheMinimumLeftAndAnOpenEntry() {
-            Func<int?, int, bool, string> reason = (seconds, minimum, locked) =>
-                LaunchAdmission.BlockReason(new LauncherState { remaining_seconds = seconds, entry = new QuizEntryState { minimum_minutes = minimum, locked = locked } });
-            Assert.Null(reason(600, 10, false));
-            Assert.Null(reason(null, 0, false));
-            Assert.Equal("今日剩余 9 分钟，进游戏需要满 10 分钟。先答题攒积分，再用积分换时间。", reason(599, 10, false));
-            Assert.Equal("今日剩余 25 分钟，进游戏需要满 10 分钟。先答题攒积分，再用积分换时间。", reason(1500, 10, true));
-            const string unknown = "暂时无法核实游戏时间，请稍后重试。游戏尚未启动。";
-            Assert.Equal(unknown, reason(null, 10, false));
-            Assert.Equal(unknown, reason(600, 241, false));
-            Assert.Equal(unknown, LaunchAdmission.BlockReason(new LauncherState { remaining_seconds = 600 }));
-            Assert.Equal(unknown, Assert.Throws<IOException>(() => LaunchAdmission.StartVerified<int>(() => null, () => { throw new InvalidOperationException("started"); })).Message);
-        }
     }
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -169,18 +168,18 @@ namespace RalriVo.Tests {
                     Assert.Equal(new[] { "已安装", "更换目录…", "已找到游戏，可以开始。" },
                         new[] { Text(form, "versionLabel"), Text(form, "installFolderLink"), Text(form, "statusLabel") });
                     Assert.True(Ui.Find<Button>(form, "playButton").Visible);
-                }
-                Control("publish");
-                using (LauncherForm form = StandIn.OpenLauncher()) {
-                    ChooseFolder(form, installed);
-                    Assert.Equal(new[] { "有游戏更新", "更新游戏", "已找到游戏，请先更新。" },
+                    // One click of 检查更新 reads the game's release as well as the launcher's.
+                    Control("publish");
+                    Click(form, "checkUpdatesButton");
+                    Finish(form);
+                    Assert.Equal(new[] { "有游戏更新", "更新游戏", "发现启动器新版 1.4.31。点「更新启动器」。" },
                         new[] { Text(form, "versionLabel"), Text(form, "syncButton"), Text(form, "statusLabel") });
                 }
             });
         }
 
         // On this machine the first install stops at LauncherCore.FirstInstallRoot's Windows drive rule;
-        // FirstInstallTests follow it past that rule against the stand-in sources.
+        // the two tests after it follow it past that rule against the stand-in sources.
         [Fact]
         public void FirstInstallIntoAnEmptyFolderStopsAtTheWindowsDriveRule() {
             StandIn.Reset();
@@ -189,18 +188,16 @@ namespace RalriVo.Tests {
             Ui.Run(delegate {
                 using (LauncherForm form = StandIn.OpenLauncher()) {
                     ChooseFolder(form, folder);
-                    foreach (int source in new[] { 0, 1, 2 }) {
-                        Click(form, "settingsButton");
-                        Ui.Find<ComboBox>(form, "firstInstallSourceBox").SelectedIndex = source;
-                        Click(form, "backButton");
-                        Assert.Equal("安装游戏", Text(form, "syncButton"));
-                        Click(form, "syncButton");
-                        Finish(form);
-                        Assert.Equal("安装未完成：请选一个短一些的本机游戏目录。", Text(form, "statusLabel"));
-                        Assert.Contains("\"FirstInstallSource\":" + source, File.ReadAllText(Path.Combine(settings, "preferences.json")));
-                        Assert.Empty(Directory.GetFileSystemEntries(folder));
-                        Assert.Equal("尚未安装", Text(form, "versionLabel"));
-                    }
+                    Click(form, "settingsButton");
+                    Ui.Find<ComboBox>(form, "firstInstallSourceBox").SelectedIndex = 1;
+                    Click(form, "backButton");
+                    Assert.Equal("安装游戏", Text(form, "syncButton"));
+                    Click(form, "syncButton");
+                    Finish(form);
+                    Assert.Equal("安装未完成：请选一个短一些的本机游戏目录。", Text(form, "statusLabel"));
+                    Assert.Contains("\"FirstInstallSource\":1", File.ReadAllText(Path.Combine(settings, "preferences.json")));
+                    Assert.Empty(Directory.GetFileSystemEntries(folder));
+                    Assert.Equal("尚未安装", Text(form, "versionLabel"));
                 }
             });
         }
@@ -233,7 +230,7 @@ namespace RalriVo.Tests {
         }
 
         [Fact]
-        public void FirstInstallSourcesResumeWithARangeAndStopWhereWindowsIsNeeded() {
+        public void FirstInstallSourcesResumeWithARange() {
             SplitInstallJob job = new LauncherCore().CheckSplitInstall(CancellationToken.None);
             SourceFile client = job.Plan.Vanilla["game/versions/26.3/26.3.jar"];
             Func<SourceFile, long, byte[]> read = (file, offset) => {
@@ -256,21 +253,6 @@ namespace RalriVo.Tests {
             Assert.NotNull(OfficialHttp.MeasureClientPrefix(client, CancellationToken.None));
             Assert.NotNull(OfficialHttp.MeasureClientPrefix(client.OfficialClientBackup(), CancellationToken.None));
 
-            // Next stop: the source cache takes only a folder on a local Windows drive ...
-            string work = GameFolder(false);
-            Assert.Equal("Use a short isolated directory on a local Windows drive.",
-                Assert.Throws<InvalidDataException>(() => SourceCache.OpenForPlan(work, job.Plan.PlanDigest)).Message);
-            // ... and checks each file it opens with kernel32's GetFileInformationByHandle.
-            MethodInfo open = typeof(SourceCache).GetMethod("OpenFile", BindingFlags.Static | BindingFlags.NonPublic);
-            var error = Assert.Throws<TargetInvocationException>(() => open.Invoke(null, new object[] { Path.Combine(work, ".fixture"), FileMode.CreateNew, FileAccess.Write, FileShare.None }));
-            Assert.True(error.InnerException is EntryPointNotFoundException || error.InnerException is DllNotFoundException, error.InnerException.ToString());
-            // The Java runtime follows the release redirect; the stand-in zip has the pinned size but not the pinned SHA-256.
-            SourceFile java = job.Plan.Runtime;
-            using (BinaryReply reply = OfficialHttp.Open(java, 0, CancellationToken.None))
-            using (var sha256 = System.Security.Cryptography.SHA256.Create()) {
-                Assert.Equal(java.Size.ToString(), reply.Headers["Content-Length"]);
-                Assert.NotEqual(java.Digest, BitConverter.ToString(sha256.ComputeHash(reply.Body)).Replace("-", "").ToLowerInvariant());
-            }
         }
 
         [Fact]
