@@ -252,7 +252,6 @@ namespace RalriVo.Tests {
             // 自动 measures both official sources of the client jar.
             Assert.NotNull(OfficialHttp.MeasureClientPrefix(client, CancellationToken.None));
             Assert.NotNull(OfficialHttp.MeasureClientPrefix(client.OfficialClientBackup(), CancellationToken.None));
-
         }
 
         [Fact]
