@@ -184,6 +184,10 @@ public sealed class LauncherCore {
                 var signature = Detached(seed(SplitLayoutSignature, 8192));
                 RequireSplitLayout(current, ParseRelease(layout, signature, key, ReleaseOrigin.SplitInstall));
                 return VerifySplitInstall(current, layout, signature, seed(SplitPlanPath, MaxPlan), seed(SplitContractPath, 16384), Detached(seed(SplitContractSignature, 8192)), key);
+            } catch (Exception e) when (deadline.IsCancellationRequested && (e is WebException || e is IOException)) {
+                // The deadline aborts a request or read in progress; that is the timeout, not a lost connection.
+                token.ThrowIfCancellationRequested();
+                throw new FirstInstallUnavailable("获取首装文件清单超时，请稍后再试。");
             } catch (WebException e) {
                 var response = e.Response as HttpWebResponse;
                 var status = (int)(response == null ? 0 : response.StatusCode);

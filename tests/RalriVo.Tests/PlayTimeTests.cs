@@ -126,6 +126,27 @@ namespace RalriVo.Tests {
             });
         }
 
+        // The answer comes back after Escape has closed the dialog and its caller has disposed it.
+        [Fact]
+        public void QuizDialogClosedWhileAnAnswerIsPendingLeavesItsControlsAlone() {
+            StandIn.Reset();
+            Ui.FreshAppData();
+            Ui.Run(delegate {
+                using (LauncherForm form = StandIn.OpenLauncher()) {
+                    StandIn.SignIn(form, "alice");
+                    var dialog = new QuizDialog((AccountClient)Ui.Call(form, "CurrentGameClient"), Ui.Get<AccountSession>(form, "accountSession").token, null);
+                    dialog.Show();
+                    Ui.Until(() => Ui.Get<QuizQuestion>(dialog, "question_") != null, "a question");
+                    var answer = (System.Threading.Tasks.Task)typeof(QuizDialog).GetMethod("Submit", BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Invoke(dialog, new object[] { "A", null });
+                    dialog.Close();
+                    dialog.Dispose();
+                    Ui.Wait(answer);
+                    Assert.False(Ui.Get<Panel>(dialog, "feedbackStrip").Visible, Ui.Get<Label>(dialog, "feedbackText").Text);
+                }
+            });
+        }
+
         [Fact, Trait("Category", "Offline")]
         public void QuizPreviewDrawsEachStateAndReportsItsLayoutChecks() {
             string folder = Path.Combine(Path.GetTempPath(), "ralrivo-quiz-" + Guid.NewGuid().ToString("N"));

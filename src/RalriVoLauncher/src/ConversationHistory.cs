@@ -40,7 +40,7 @@ namespace RalriVo
             bubbleMenu.Items.Add("复制消息", null, delegate
             {
                 MessageBubble bubble = bubbleMenu.SourceControl as MessageBubble;
-                if (bubble == null || bubble.IsDisposed) return;
+                if (bubble == null || bubble.IsDisposed || string.IsNullOrEmpty(bubble.Text)) return;
                 try { Clipboard.SetText(bubble.Text); }
                 catch (System.Runtime.InteropServices.ExternalException) { }
             });

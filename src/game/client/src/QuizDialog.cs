@@ -241,7 +241,7 @@ namespace RalriVo {
         question.Text = "的中文意思是哪一个？";
       }
       hint.Text = q.hint ?? ""; speak.Enabled = true;
-      options.Controls.Clear();
+      while (options.Controls.Count > 0) options.Controls[0].Dispose();
       if (q.choices != null && q.choices.Length > 0) {
         int rowHeight = Math.Max(40, (options.ClientSize.Height - options.Padding.Vertical) / q.choices.Length);
         float wordScale = word.Font.Size / 22f;
@@ -374,7 +374,7 @@ namespace RalriVo {
     async void LoadQuestion() {
       try {
         if(IsDisposed || Disposing) return;
-        next.Enabled = false; options.Controls.Clear();
+        next.Enabled = false; while (options.Controls.Count > 0) options.Controls[0].Dispose();
         word.Text = "…"; question.Text = "正在出题…"; hint.Text = ""; speak.Enabled=false;
         QuizQuestion q = await Task.Run(() => client.NextQuestion(token));
         question_ = q;
@@ -414,6 +414,7 @@ namespace RalriVo {
         }
         ShowFeedback(false, error.Message, null); LoadQuestion(); return;
       }
+      if (IsDisposed || Disposing) return;
       ShowFeedback(result.correct, ResultFeedback(result), result.word);
       // State is refreshed only after the answer commits, and it may be
       // absent when the server or network is unavailable.
