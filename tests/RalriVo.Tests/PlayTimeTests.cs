@@ -9,7 +9,7 @@ using Xunit;
 
 namespace RalriVo.Tests {
     // Play time and points on the game page against the account stand-in (alice: 25 min, 12 points;
-    // bob: 4 min, 3 points; entry needs 10 min), the website pages, the quiz preview, and the rules they rest on.
+    // bob: 4 min, 3 points; entry needs 10 min), the website pages, the quiz dialog and its preview, and the rules they rest on.
     public sealed class PlayTimeTests {
         const string Unverified = "暂时无法核实游戏时间，请稍后重试。游戏尚未启动。";
 
