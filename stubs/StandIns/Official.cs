@@ -1,4 +1,4 @@
-// Stands in for the official sources of the first install (src/sources/FirstInstall.cs): Mojang's piston-meta,
+// Stands in for the official sources of the first install (src/FirstInstall/FirstInstall.cs): Mojang's piston-meta,
 // piston-data, launcher.mojang.com (the client jar's backup), libraries.minecraft.net and
 // resources.download.minecraft.net, which serve a small stand-in vanilla game at the sha1-addressed URLs that
 // SourceFile.Mojang builds, and GitHub's Temurin 25 release: github.com answers with a 302 to
