@@ -17,7 +17,7 @@ namespace RalriVo {
     public sealed partial class LauncherForm : Form {
         private enum DockView { Closed, Messages, Friends }
         [StructLayout(LayoutKind.Sequential)] private struct FlashInfo { internal uint Size; internal IntPtr Window; internal uint Flags; internal uint Count; internal uint Timeout; }
-        [StructLayout(LayoutKind.Sequential)] private struct TrackLimits { internal Point Reserved; internal Point MaxSize; internal Point MaxPosition; internal Point MinTrackSize; internal Point MaxTrackSize; }
+        [StructLayout(LayoutKind.Sequential)] private struct MinMaxInfo { internal Point Reserved; internal Point MaxSize; internal Point MaxPosition; internal Point MinTrackSize; internal Point MaxTrackSize; }
 
         private async Task ExchangeAsync(int minutes) {
             Func<ExchangeResult> work = null;
@@ -101,7 +101,7 @@ namespace RalriVo {
             await PollFriendsAsync();
         }
         private async Task PollFriendsAsync() {
-            if (friendPresenceAge.ElapsedMilliseconds >= 12000) ForgetFriendPresence();
+            if (friendPresenceAge.ElapsedMilliseconds >= FriendPresenceStaleMilliseconds) ForgetFriendPresence();
             if (friendBusy || (friendBoardPoll != null && !friendBoardPoll.IsCompleted)) return;
             silenceFriendBoardPoll = false;
             friendBoardPoll = RefreshFriendsAsync(null, null, true);

@@ -44,7 +44,7 @@ namespace RalriVo
                 if (selectedBeforeRefresh != null)
                 {
                     GameRole sameRole = roleBox.Items.OfType<GameRole>()
-                        .FirstOrDefault(kind => SameRole(kind, selectedBeforeRefresh));
+                        .FirstOrDefault(role => SameRole(role, selectedBeforeRefresh));
                     if (sameRole != null) roleBox.SelectedItem = sameRole;
                 }
                 return true;

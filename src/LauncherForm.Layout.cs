@@ -158,7 +158,7 @@ namespace RalriVo
                 || message.LParam == IntPtr.Zero) return;
             Rectangle work = Screen.FromHandle(message.HWnd).WorkingArea;
             Size minimum = DesktopSize(work.Size, ReadDpi(message.HWnd), true);
-            TrackLimits limits = (TrackLimits)Marshal.PtrToStructure(message.LParam, typeof(TrackLimits));
+            MinMaxInfo limits = (MinMaxInfo)Marshal.PtrToStructure(message.LParam, typeof(MinMaxInfo));
             limits.MinTrackSize.X = Math.Max(limits.MinTrackSize.X, minimum.Width);
             limits.MinTrackSize.Y = Math.Max(limits.MinTrackSize.Y, minimum.Height);
             Marshal.StructureToPtr(limits, message.LParam, false);
@@ -233,7 +233,7 @@ namespace RalriVo
             brandLine.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 43F));
             brandLine.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             brandLine.Controls.Add(new PictureBox { Name = "platformLogo", Image = launcherLogo, Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, Margin = new Padding(0, 9, 8, 9), TabStop = false }, 0, 0);
-            brandLine.Controls.Add(Heading("鼓捣启动器", 14F, Paper), 1, 0);
+            brandLine.Controls.Add(Heading("鼓捣启动器", 14F, Ink), 1, 0);
             topBar.Controls.Add(brandLine, 0, 0);
             Label libraryLabel = Heading("游戏库", 10.5F, LauncherChrome.Focus);
             libraryLabel.TextAlign = ContentAlignment.MiddleCenter;
@@ -295,7 +295,7 @@ namespace RalriVo
             nicknameBox.ReadOnly = true;
             nicknameBox.BorderStyle = BorderStyle.None;
             nicknameBox.BackColor = Shell;
-            nicknameBox.ForeColor = Paper;
+            nicknameBox.ForeColor = Ink;
             nicknameBox.AccessibleName = "当前登录账号";
             nicknameBox.TabStop = false;
             nicknameBox.Text = "未登录";

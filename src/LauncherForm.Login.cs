@@ -12,10 +12,10 @@ using Microsoft.Web.WebView2.Core;
 
 namespace RalriVo {
   public sealed partial class LauncherForm : Form {
-    async System.Threading.Tasks.Task LoginAccountAsync() {
+    async Task LoginAccountAsync() {
       Func<SiteLoginDialog, DialogResult> showLogin = null;
       Action<CancellationToken> guardSwitch = null;
-      Func<CancellationToken, System.Threading.Tasks.Task<AccountClient>> prepare = null;
+      Func<CancellationToken, Task<AccountClient>> prepare = null;
       AccountClient fixtureAccount = null;
       SiteLoginDialog dialog = null;
       WebsiteLoginClient loginClient = null;
@@ -46,7 +46,7 @@ namespace RalriVo {
       };
       BeginAccountLogin();
       try {
-        Func<string, string, bool, bool, System.Threading.Tasks.Task<AccountSession>> signIn = null;
+        Func<string, string, bool, bool, Task<AccountSession>> signIn = null;
         AccountClient client = null;
         AccountSession session;
         if (smoke && showLogin == null) {
@@ -118,7 +118,7 @@ namespace RalriVo {
       if (previous != null && bootPreferences != null && blockEnglishGame.IsRunning(bootPreferences.GameDirectory))
         throw new IOException("游戏还在运行，请先退出游戏再切换账号。");
     }
-    async System.Threading.Tasks.Task RefreshWebsiteProfileAsync() {
+    async Task RefreshWebsiteProfileAsync() {
       AccountSession session = accountSession;
       AccountClient client = accountClient;
       if (IsDisposed || Disposing || loginDialogOpen || !SessionRouteReady
@@ -129,9 +129,8 @@ namespace RalriVo {
           && ReferenceEquals(accountClient, client)
           && SessionRouteReady;
       };
-      Func<StudentAccount> readAccount = delegate { return client.Me(session.token); };
       try {
-        StudentAccount account = await Task.Run(readAccount);
+        StudentAccount account = await Task.Run(() => client.Me(session.token));
         if (!current() || account == null || account.id != session.account.id) return;
         if (SiteProfile.Safe(account.site_profile) == null) return;
         session.account.site_profile = account.site_profile;
@@ -144,7 +143,7 @@ namespace RalriVo {
         // 账户资料是可选增强，出错时不影响原本的登录状态。
       }
     }
-    async System.Threading.Tasks.Task CheckUpdatesAsync() {
+    async Task CheckUpdatesAsync() {
       if (smoke || busy || closingGame || exchanging || loginDialogOpen) return;
       if (launcherUpdateOffered) {
         await UpdateLauncherAsync();
@@ -169,7 +168,7 @@ namespace RalriVo {
       catch (Exception e) { ShowFailure("检查启动器更新未完成", e); }
       finally { FinishOperation(false); }
     }
-    async System.Threading.Tasks.Task UpdateLauncherAsync() {
+    async Task UpdateLauncherAsync() {
       if (smoke || busy || closingGame || exchanging || loginDialogOpen) return;
       BeginOperation("正在检查启动器更新…");
       CancellationToken token = operationCancellation.Token;

@@ -262,7 +262,7 @@ private Control BuildMinecraftPage()
     TableLayoutPanel title = TransparentGrid(2, -1);
     title.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
     title.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 272));
-    title.Controls.Add(Heading("方块英语", 11F, Paper), 0, 0);
+    title.Controls.Add(Heading("方块英语", 11F, Ink), 0, 0);
     serverLabel.Name = "serverLabel";
     serverLabel.Dock = DockStyle.Fill;
     serverLabel.Margin = Padding.Empty;
@@ -281,11 +281,11 @@ private Control BuildMinecraftPage()
     cover.TabStop = false;
     TableLayoutPanel coverRows = TransparentGrid(1, -1, 47, 27);
     coverRows.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-    Label coverTitle = Heading("在方块世界里学英语", 21F, Paper);
+    Label coverTitle = Heading("在方块世界里学英语", 21F, Ink);
     coverTitle.Name = "coverTitle";
     coverRows.Controls.Add(coverTitle, 0, 1);
     Label coverBody = QuietLabel("探索世界，在游戏里练习单词。");
-    coverBody.ForeColor = Paper;
+    coverBody.ForeColor = Ink;
     coverRows.Controls.Add(coverBody, 0, 2);
     cover.Controls.Add(coverRows);
     content.Controls.Add(cover, 0, 1);
@@ -296,7 +296,7 @@ private Control BuildMinecraftPage()
     exchangeRows.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
     exchangeRows.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 10));
     exchangeRows.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 124));
-    exchangeRows.Controls.Add(Heading("游戏时间", 10.8F, Paper), 0, 0);
+    exchangeRows.Controls.Add(Heading("游戏时间", 10.8F, Ink), 0, 0);
     timeLabel.Name = "timeLabel";
     timeLabel.Dock = DockStyle.Fill;
     timeLabel.Margin = Padding.Empty;
@@ -440,7 +440,7 @@ private Control BuildMinecraftPage()
             icon.TabStop = false;
             identity.Controls.Add(icon, 0, 0);
             identity.SetRowSpan(icon, 2);
-            identity.Controls.Add(Heading("方块英语", 17F, Paper), 1, 0);
+            identity.Controls.Add(Heading("方块英语", 17F, Ink), 1, 0);
             identity.Controls.Add(QuietLabel("Minecraft Java 版"), 1, 1);
             rows.Controls.Add(identity, 0, 0);
 
@@ -468,7 +468,7 @@ private Control BuildMinecraftPage()
             rows.Controls.Add(versionRow, 0, 2);
 
             rows.Controls.Add(QuietLabel("游戏角色"), 0, 3);
-            AppearancePicker(roleBox, "roleBox", gameLibrary.Selected.RoleLabel, "登录后选择角色");
+            StylePicker(roleBox, "roleBox", gameLibrary.Selected.RoleLabel, "登录后选择角色");
             roleBox.Enabled = false;
             roleBox.EnabledChanged += (_, __) =>
             {
@@ -531,7 +531,7 @@ private Control BuildMinecraftPage()
             chrome.Text = text;
             chrome.Dock = DockStyle.Fill;
             chrome.Margin = Padding.Empty;
-            chrome.ForeColor = Paper;
+            chrome.ForeColor = Ink;
             chrome.Cursor = Cursors.Hand;
             chrome.Font = new Font("Microsoft YaHei UI", tone == ChromeTone.Primary ? 13.5F : 9.5F,
                 tone == ChromeTone.Primary || tone == ChromeTone.Quiet ? FontStyle.Bold : FontStyle.Regular);

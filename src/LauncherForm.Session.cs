@@ -59,7 +59,7 @@ namespace RalriVo
             {
                 if (ResumeSessionForTest == null && sessionPlatform)
                 {
-                    candidate = await OpenPlatformAccountRouteAsync(System.Threading.CancellationToken.None);
+                    candidate = await OpenPlatformAccountRouteAsync(CancellationToken.None);
                 }
                 if (ResumeSessionForTest == null && candidate == null) {
                     if (platformToken) throw new IOException("平台账号入口暂未就绪，将自动重试。");

@@ -29,7 +29,7 @@ namespace RalriVo
             return host;
         }
 
-        static void AppearancePicker(ChromeComboBox picker, string name, string label, string placeholder)
+        static void StylePicker(ChromeComboBox picker, string name, string label, string placeholder)
         {
             picker.Name = name;
             picker.AccessibleName = label;
@@ -50,7 +50,7 @@ namespace RalriVo
             title.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             title.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180));
             title.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 134));
-            title.Controls.Add(Heading("游戏设置", 20f, Paper), 0, 0);
+            title.Controls.Add(Heading("游戏设置", 20f, Ink), 0, 0);
             settingsUnreadMessages.ForeColor = SystemInformation.HighContrast ? SystemColors.WindowText : Pale;
             title.Controls.Add(settingsUnreadMessages, 1, 0);
             Button back = new ChromeButton { Name = "backButton" };
@@ -69,32 +69,32 @@ namespace RalriVo
             settingsInstallFolder.Name = "settingsInstallFolder";
             settingsInstallFolder.Dock = DockStyle.Fill;
             settingsInstallFolder.Margin = Padding.Empty;
-            settingsInstallFolder.ForeColor = Paper;
+            settingsInstallFolder.ForeColor = Ink;
             settingsInstallFolder.Font = new Font("Microsoft YaHei UI", 10.5f, FontStyle.Bold);
             settingsInstallFolder.TextAlign = ContentAlignment.MiddleLeft;
             settingsInstallFolder.Text = "游戏文件";
             files.Controls.Add(settingsInstallFolder, 0, 0);
 
-            downloadLink.Name = "officialPurchaseLink";
-            downloadLink.Text = "官网购买正版";
-            downloadLink.Dock = DockStyle.Fill;
-            downloadLink.TextAlign = ContentAlignment.MiddleRight;
-            downloadLink.LinkColor = SystemInformation.HighContrast ? SystemColors.HotTrack : LauncherChrome.Focus;
-            downloadLink.ActiveLinkColor = downloadLink.LinkColor;
-            downloadLink.LinkClicked += delegate
+            officialPurchaseLink.Name = "officialPurchaseLink";
+            officialPurchaseLink.Text = "官网购买正版";
+            officialPurchaseLink.Dock = DockStyle.Fill;
+            officialPurchaseLink.TextAlign = ContentAlignment.MiddleRight;
+            officialPurchaseLink.LinkColor = SystemInformation.HighContrast ? SystemColors.HotTrack : LauncherChrome.Focus;
+            officialPurchaseLink.ActiveLinkColor = officialPurchaseLink.LinkColor;
+            officialPurchaseLink.LinkClicked += delegate
             {
                 if (smoke) return;
                 try { Process.Start(new ProcessStartInfo(OfficialPurchaseUrl) { UseShellExecute = true }); }
                 catch { MessageBox.Show(this, OfficialPurchaseUrl, "请用浏览器打开官网", MessageBoxButtons.OK, MessageBoxIcon.Information); }
             };
-            files.Controls.Add(downloadLink, 1, 0);
-            files.SetColumnSpan(downloadLink, 2);
+            files.Controls.Add(officialPurchaseLink, 1, 0);
+            files.SetColumnSpan(officialPurchaseLink, 2);
 
             StyleTextBox(directoryBox, "directoryBox");
             directoryBox.AccessibleName = "游戏安装目录";
             directoryBox.BorderStyle = BorderStyle.None;
             directoryBox.BackColor = LauncherChrome.Inset;
-            directoryBox.ForeColor = Paper;
+            directoryBox.ForeColor = Ink;
             directoryBox.Validated += delegate { if (initialized && !busy) RefreshInstalledVersion(); };
             ChromePanel directoryFrame = new ChromePanel(LauncherChrome.Inset, Edge, 7) { Dock = DockStyle.Fill, Margin = new Padding(0, 4, 8, 4), Padding = new Padding(7, 0, 6, 0) };
             directoryFrame.Controls.Add(CenterField(directoryBox, 2, 2));
@@ -112,8 +112,8 @@ namespace RalriVo
             repair.Click += async delegate { await InstallBlockEnglishAsync(); };
             files.Controls.Add(repair, 2, 1);
 
-            Label sourceLabel = Heading("首次安装下载源", 10f, Paper);
-            AppearancePicker(firstInstallSourceBox, "firstInstallSourceBox", sourceLabel.Text, "选择下载源");
+            Label sourceLabel = Heading("首次安装下载源", 10f, Ink);
+            StylePicker(firstInstallSourceBox, "firstInstallSourceBox", sourceLabel.Text, "选择下载源");
             firstInstallSourceBox.Items.AddRange(new object[] { "自动", "官方主源", "官方备用（仅游戏本体）" });
             firstInstallSourceBox.Enabled = false;
             firstInstallSourceBox.SelectedIndexChanged += delegate
@@ -121,15 +121,15 @@ namespace RalriVo
                 if (!initialized || smoke || RenderOnly) return;
                 try { LauncherCore.SavePreferences(CurrentPreferences()); } catch { }
             };
-            TableLayoutPanel text = TransparentGrid(3, -1);
-            text.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, TextRenderer.MeasureText(sourceLabel.Text, sourceLabel.Font).Width + 15));
-            text.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, TextRenderer.MeasureText("官方备用（仅游戏本体）", firstInstallSourceBox.Font).Width + 2 * firstInstallSourceBox.ItemHeight + 12));
-            text.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            text.Controls.Add(sourceLabel, 0, 0);
-            text.Controls.Add(CenterField(firstInstallSourceBox, 0, 12), 1, 0);
-            text.Controls.Add(QuietLabel("可玩的安装包使用发布时指定的下载源。"), 2, 0);
-            files.Controls.Add(text, 0, 2);
-            files.SetColumnSpan(text, 3);
+            TableLayoutPanel sourceRow = TransparentGrid(3, -1);
+            sourceRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, TextRenderer.MeasureText(sourceLabel.Text, sourceLabel.Font).Width + 15));
+            sourceRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, TextRenderer.MeasureText("官方备用（仅游戏本体）", firstInstallSourceBox.Font).Width + 2 * firstInstallSourceBox.ItemHeight + 12));
+            sourceRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            sourceRow.Controls.Add(sourceLabel, 0, 0);
+            sourceRow.Controls.Add(CenterField(firstInstallSourceBox, 0, 12), 1, 0);
+            sourceRow.Controls.Add(QuietLabel("可玩的安装包使用发布时指定的下载源。"), 2, 0);
+            files.Controls.Add(sourceRow, 0, 2);
+            files.SetColumnSpan(sourceRow, 3);
             install.Controls.Add(files);
             settingsView.Controls.Add(install, 0, 1);
 
@@ -137,11 +137,11 @@ namespace RalriVo
             TableLayoutPanel choices = TransparentGrid(2, 24, -1);
             choices.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 48));
             choices.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 52));
-            choices.Controls.Add(Heading("游戏语言", 10f, Paper), 0, 0);
-            choices.Controls.Add(Heading("内存上限", 10f, Paper), 1, 0);
-            AppearancePicker(languageBox, "languageBox", "游戏语言", "选择语言");
+            choices.Controls.Add(Heading("游戏语言", 10f, Ink), 0, 0);
+            choices.Controls.Add(Heading("内存上限", 10f, Ink), 1, 0);
+            StylePicker(languageBox, "languageBox", "游戏语言", "选择语言");
             languageBox.Items.AddRange(new object[] { "English · 英文", "简体中文" });
-            AppearancePicker(memoryBox, "memoryBox", "游戏内存", "选择内存");
+            StylePicker(memoryBox, "memoryBox", "游戏内存", "选择内存");
             memoryBox.Items.AddRange(new object[] { "1 GB", "2 GB", "4 GB", "6 GB" });
             choices.Controls.Add(CenterField(languageBox, 0, 13), 0, 1);
             choices.Controls.Add(CenterField(memoryBox, 0, 0), 1, 1);
@@ -157,7 +157,7 @@ namespace RalriVo
             actions.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 134));
             actions.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 154));
             TableLayoutPanel maintenanceText = TransparentGrid(1, 24, -1);
-            maintenanceText.Controls.Add(Heading("维护", 10.5f, Paper), 0, 0);
+            maintenanceText.Controls.Add(Heading("维护", 10.5f, Ink), 0, 0);
             maintenanceText.Controls.Add(QuietLabel("日常进服走快检；文件异常时再完整校验。"), 0, 1);
             actions.Controls.Add(maintenanceText, 0, 0);
             Dress(fullVerifyButton, "完整校验", ChromeTone.Quiet, ChromeGlyph.Refresh);
@@ -230,7 +230,7 @@ namespace RalriVo
                     Dock = DockStyle.Fill,
                     Font = notesBox.Font,
                     BackColor = LauncherChrome.Inset,
-                    ForeColor = Paper,
+                    ForeColor = Ink,
                     BorderStyle = BorderStyle.None,
                     ScrollBars = ScrollBars.Vertical,
                     AccessibleName = "完整版本和诊断内容"
@@ -384,7 +384,7 @@ namespace RalriVo
         void BeginOperation(string message)
         {
             busy = true;
-            operationCancellation = new System.Threading.CancellationTokenSource();
+            operationCancellation = new CancellationTokenSource();
             progressBar.Value = 0;
             progressBar.Visible = true;
             progressBar.Style = ProgressBarStyle.Marquee;

@@ -53,8 +53,7 @@ public sealed partial class LauncherForm : Form {
         Task TryRestoreSessionAsync() {
         if (sessionRestoreTask!=null && !sessionRestoreTask.IsCompleted) return sessionRestoreTask;
         if (IsDisposed || accountSession!=null || sessionExpired || loginDialogOpen || bootPreferences==null || String.IsNullOrEmpty(bootPreferences.SessionToken)) return Task.FromResult(0);
-        Func<string, Task<AccountSession>> testRestore=ResumeSessionForTest;
-        bool testMode=testRestore != null;
+        bool testMode=ResumeSessionForTest != null;
         if (smoke && !testMode) return Task.FromResult(0);
         sessionRestoreTask=RestoreSessionCoreAsync();
         return sessionRestoreTask;
@@ -128,7 +127,7 @@ public sealed partial class LauncherForm : Form {
             tips.SetToolTip(quizButton, publicRoute ? "在鼓捣星球答题赚积分，再回来换游戏时间。" : "打开英译中测验，过关攒积分，再用积分换时间。");
             tips.SetToolTip(pointsShopButton, "在浏览器打开鼓捣星球积分商城。");
             reviewPlanLink.Enabled=!busy && !closingGame && !publicRoute;
-            downloadLink.Enabled=!busy && !closingGame;
+            officialPurchaseLink.Enabled=!busy && !closingGame;
             createRoleButton.Visible=false;
             createRoleMenuItem.Available=false;
             createRoleMenuItem.Enabled=createRoleButton.Enabled=sessionReady && !publicRoute;
@@ -179,7 +178,7 @@ public sealed partial class LauncherForm : Form {
             PerformLayout();
             using(Bitmap image=new Bitmap(Width,Height)) {
                 DrawToBitmap(image,new Rectangle(Point.Empty,Size));
-                string full=Path.GetFullPath(output); Directory.CreateDirectory(Path.GetDirectoryName(full)); image.Save(full, System.Drawing.Imaging.ImageFormat.Png);
+                string full=Path.GetFullPath(output); Directory.CreateDirectory(Path.GetDirectoryName(full)); image.Save(full, ImageFormat.Png);
             }
         }
         protected override void Dispose(bool disposing) {
@@ -187,7 +186,7 @@ public sealed partial class LauncherForm : Form {
                 if (webSocial != null) webSocial.Dispose();
                 statusTimer.Dispose(); DisposeFriendAlerts(); tips.Dispose(); gameLogo.Dispose(); launcherLogo.Dispose();
                 launcherIcon.Dispose(); if(libraryTileLogo!=null)libraryTileLogo.Dispose(); if(gameCover!=null)gameCover.Dispose();
-                if(studyButton.Parent==null) studyButton.Dispose(); reviewPlanLink.Dispose(); downloadLink.Dispose(); createRoleButton.Dispose(); createRoleMenuItem.Dispose();
+                if(studyButton.Parent==null) studyButton.Dispose(); reviewPlanLink.Dispose(); officialPurchaseLink.Dispose(); createRoleButton.Dispose(); createRoleMenuItem.Dispose();
                 if(operationCancellation!=null) operationCancellation.Cancel();
             }
             base.Dispose(disposing);
@@ -210,8 +209,8 @@ public sealed partial class LauncherForm : Form {
             if (cachedRoles.Length==verifiedRoles.Length) {
                 bool same=true;
                 for(int i=0;i<cachedRoles.Length;i++) {
-                    GameRole a=cachedRoles[i],b=verifiedRoles[i];
-                    if(a==null || b==null || a.id!=b.id || a.game!=b.game || a.instance!=b.instance || a.name!=b.name || a.external_id!=b.external_id) { same=false; break; }
+                    GameRole cachedRole=cachedRoles[i],verifiedRole=verifiedRoles[i];
+                    if(cachedRole==null || verifiedRole==null || cachedRole.id!=verifiedRole.id || cachedRole.game!=verifiedRole.game || cachedRole.instance!=verifiedRole.instance || cachedRole.name!=verifiedRole.name || cachedRole.external_id!=verifiedRole.external_id) { same=false; break; }
                 }
                 if(same) return;
             }
@@ -248,11 +247,11 @@ public sealed partial class LauncherForm : Form {
             TableLayoutPanel grid=TransparentGrid(2,new[]{24,-1});
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,48));
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,52));
-            Label title=Heading("通知",10.5f,Paper);
+            Label title=Heading("通知",10.5f,Ink);
             grid.Controls.Add(title,0,0); grid.SetColumnSpan(title,2);
             foreach(CheckBox box in new[]{minimizeToTray,newMessageSound}) {
                 box.Dock=DockStyle.Fill; box.Margin=Padding.Empty;
-                box.ForeColor=SystemInformation.HighContrast ? SystemColors.WindowText : Paper;
+                box.ForeColor=SystemInformation.HighContrast ? SystemColors.WindowText : Ink;
                 box.Font=new Font("Microsoft YaHei UI",10); box.BackColor=Color.Transparent;
             }
             grid.Controls.Add(minimizeToTray,0,1); grid.Controls.Add(newMessageSound,1,1);
@@ -294,7 +293,7 @@ public sealed partial class LauncherForm : Form {
             if (notificationTray!=null && notificationTray.Visible) state=FriendAlertWindow.Tray;
             else if (Visible && IsHandleCreated && WindowState != FormWindowState.Minimized) {
                 IntPtr active=GetForegroundWindow();
-                if (active==Handle || GetAncestor(active,3u)==Handle) state=FriendAlertWindow.Foreground;
+                if (active==Handle || GetAncestor(active,RootOwner)==Handle) state=FriendAlertWindow.Foreground;
             }
             string visibleThread=(state==FriendAlertWindow.Foreground && CanAcknowledgeFriendMessages()) ? friendChat.VisibleThread : null;
             FriendAlert alert=friendUnreadAlerts.Observe(board, fromPoll && !silenceFriendBoardPoll, state, visibleThread, newMessageSound.Checked);
@@ -303,7 +302,7 @@ public sealed partial class LauncherForm : Form {
                 settingsUnreadMessages.ForeColor=SystemInformation.HighContrast ? SystemColors.Highlight : Amber;
                 messageHighlightTimer.Stop(); messageHighlightTimer.Start();
             }
-            if ((alert & FriendAlert.Flash)!=0 && !smoke && ShowInTaskbar) SetTaskbarFlash(2, 3);
+            if ((alert & FriendAlert.Flash)!=0 && !smoke && ShowInTaskbar) SetTaskbarFlash(FlashTaskbar, 3);
             if ((alert & FriendAlert.Sound)!=0 && !smoke) PlayMessageSound();
         }
 

@@ -25,7 +25,7 @@ namespace RalriVo
         private const uint RootOwner = 3u;
         // 主窗口配色沿用 LauncherChrome 深色方案；状态色彼此不同，SetStatus 按颜色区分。
         private static readonly Color Shell = LauncherChrome.Canvas;
-        private static readonly Color Paper = LauncherChrome.Ink;
+        private static readonly Color Ink = LauncherChrome.Ink;
         private static readonly Color Pale = LauncherChrome.Muted;
         private static readonly Color Signal = Color.FromArgb(0x85, 0xE4, 0xC9);
         private static readonly Color Amber = LauncherChrome.Harvest;
@@ -34,7 +34,7 @@ namespace RalriVo
         private static readonly Color MutedColor = Pale;
         private static readonly Color GoodColor = Signal;
         private static readonly Color ErrorColor = LauncherChrome.Danger;
-        private static readonly Color MainColor = Paper;
+        private static readonly Color MainColor = Ink;
         private static readonly Color FieldColor = LauncherChrome.Inset;
         private static readonly Color BackgroundColor = Shell;
         private static readonly Size NativeCanvasMinimum = new Size(1120, 720);
@@ -127,7 +127,7 @@ namespace RalriVo
         private DateTime nextSessionRenew;
         internal Func<string, Task<AccountSession>> ResumeSessionForTest;
         private readonly LinkLabel reviewPlanLink = new LinkLabel();
-        private readonly LinkLabel downloadLink = new LinkLabel();
+        private readonly LinkLabel officialPurchaseLink = new LinkLabel();
         private readonly LinkLabel installFolderLink = new LinkLabel();
         private readonly Label settingsInstallFolder = new Label();
         private readonly Label timeLabel = new Label();

@@ -34,7 +34,7 @@ namespace RalriVo {
     readonly Label rule;
     bool fittingLayout;
     LauncherState state;
-    QuizQuestion question_;
+    QuizQuestion currentQuestion;
     internal event Action<LauncherState> StateChanged;
     internal event Action SessionExpired;
     string lastWord;
@@ -44,16 +44,16 @@ namespace RalriVo {
     readonly Dictionary<string, byte[]> voiceCache = new Dictionary<string, byte[]>();
 
     static Button QuizAction(string label) {
-      Button b = new Button {
+      Button button = new Button {
         Text = label, AutoSize = false, Size = new Size(142, 44),
         FlatStyle = FlatStyle.Flat, BackColor = Teal, ForeColor = Color.White,
         Font = new Font("Microsoft YaHei UI", 10f, FontStyle.Bold),
         Margin = new Padding(10, 0, 0, 0), Cursor = Cursors.Hand, UseVisualStyleBackColor = false
       };
-      b.FlatAppearance.BorderSize = 0;
-      b.FlatAppearance.MouseOverBackColor = Color.FromArgb(34, 90, 74);
-      b.FlatAppearance.MouseDownBackColor = Color.FromArgb(29, 78, 64);
-      return b;
+      button.FlatAppearance.BorderSize = 0;
+      button.FlatAppearance.MouseOverBackColor = Color.FromArgb(34, 90, 74);
+      button.FlatAppearance.MouseDownBackColor = Color.FromArgb(29, 78, 64);
+      return button;
     }
 
     internal QuizDialog(AccountClient client, string token, LauncherState start) {
@@ -137,14 +137,14 @@ namespace RalriVo {
       options.SizeChanged += delegate { ResizeChoiceRows(); };
       root.Controls.Add(options, 0, 2);
 
-      TableLayoutPanel fs = new TableLayoutPanel {
+      TableLayoutPanel feedbackLayout = new TableLayoutPanel {
         Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, AutoSize = false,
         Margin = new Padding(20, 2, 20, 2), BackColor = GoldSoft, Padding = new Padding(18, 12, 12, 12), Visible = false
       };
-      fs.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-      fs.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 112f));
-      fs.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-      feedbackStrip = fs;
+      feedbackLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+      feedbackLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 112f));
+      feedbackLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+      feedbackStrip = feedbackLayout;
       feedbackText = new Label { Dock = DockStyle.Fill, AutoSize = false, Margin = Padding.Empty, Font = new Font("Microsoft YaHei UI", 10.5f), ForeColor = Ink };
       readWord = new Button {
         Text = "再听一遍", FlatStyle = FlatStyle.Flat,
@@ -154,7 +154,7 @@ namespace RalriVo {
       };
       readWord.FlatAppearance.BorderSize = 0;
       readWord.Click += delegate { SpeakText(lastWord, false); };
-      fs.Controls.Add(feedbackText, 0, 0); fs.Controls.Add(readWord, 1, 0);
+      feedbackLayout.Controls.Add(feedbackText, 0, 0); feedbackLayout.Controls.Add(readWord, 1, 0);
       root.Controls.Add(feedbackStrip, 0, 3);
 
       actions = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 74, ColumnCount = 2, Padding = new Padding(20, 2, 20, 12) };
@@ -210,8 +210,8 @@ namespace RalriVo {
       }
     }
     void SpeakQuestion(){
-      if(question_==null) return;
-      if(question_.type=="spell") SpeakText(question_.prompt,true);
+      if(currentQuestion==null) return;
+      if(currentQuestion.type=="spell") SpeakText(currentQuestion.prompt,true);
       else SpeakText(word.Text,false);
     }
 
@@ -231,7 +231,7 @@ namespace RalriVo {
     }
 
     void ShowQuestion(QuizQuestion q) {
-      question_ = q;
+      currentQuestion = q;
       if (q.type == "spell") {
         word.Text = "拼一拼"; question.Text = q.prompt;
       } else {
@@ -245,29 +245,29 @@ namespace RalriVo {
       if (q.choices != null && q.choices.Length > 0) {
         int rowHeight = Math.Max(40, (options.ClientSize.Height - options.Padding.Vertical) / q.choices.Length);
         float wordScale = word.Font.Size / 22f;
-        foreach (QuizChoice captured in q.choices) {
+        foreach (QuizChoice choice in q.choices) {
           Panel row = new Panel { Dock = DockStyle.Top, Height = rowHeight,
             BackColor = CardBack, Padding = new Padding(14, 6, 14, 6), Margin = new Padding(0, 0, 0, 6),
             Cursor = Cursors.Hand };
-          Label letter = new Label { Text = captured.id, Dock = DockStyle.Left, Width = 40,
+          Label letter = new Label { Text = choice.id, Dock = DockStyle.Left, Width = 40,
             ForeColor=Gold, Font = new Font("Microsoft YaHei UI", 14f * wordScale, FontStyle.Bold),
             TextAlign = ContentAlignment.MiddleCenter };
-          Label text = new Label { Text = captured.text, Dock = DockStyle.Fill,
+          Label text = new Label { Text = choice.text, Dock = DockStyle.Fill,
             ForeColor=Ink, Font = new Font("Microsoft YaHei UI", 12.5f * wordScale),
             TextAlign = ContentAlignment.MiddleLeft };
           row.Controls.Add(text); row.Controls.Add(letter);
-          row.MouseEnter += delegate { if (question_ != null) row.BackColor = ChoiceHover; };
+          row.MouseEnter += delegate { if (currentQuestion != null) row.BackColor = ChoiceHover; };
           row.MouseLeave += delegate { row.BackColor = CardBack; };
-          row.MouseDown += delegate { if (question_ != null) row.BackColor = ChoicePressed; };
-          row.MouseUp += delegate { if (question_ != null) row.BackColor = ChoiceHover; };
+          row.MouseDown += delegate { if (currentQuestion != null) row.BackColor = ChoicePressed; };
+          row.MouseUp += delegate { if (currentQuestion != null) row.BackColor = ChoiceHover; };
           foreach (Control child in row.Controls) {
-            child.MouseEnter += delegate { if (question_ != null) row.BackColor = ChoiceHover; };
+            child.MouseEnter += delegate { if (currentQuestion != null) row.BackColor = ChoiceHover; };
             child.MouseLeave += delegate { row.BackColor = CardBack; };
-            child.MouseDown += delegate { if (question_ != null) row.BackColor = ChoicePressed; };
-            child.MouseUp += delegate { if (question_ != null) row.BackColor = ChoiceHover; };
-            child.Click += async delegate { await Submit(captured.id, null); };
+            child.MouseDown += delegate { if (currentQuestion != null) row.BackColor = ChoicePressed; };
+            child.MouseUp += delegate { if (currentQuestion != null) row.BackColor = ChoiceHover; };
+            child.Click += async delegate { await Submit(choice.id, null); };
           }
-          row.Click += async delegate { await Submit(captured.id, null); };
+          row.Click += async delegate { await Submit(choice.id, null); };
           options.Controls.Add(row);
           options.Controls.SetChildIndex(row, 0);
         }
@@ -365,7 +365,7 @@ namespace RalriVo {
 
     bool HandleSessionFailure(Exception error) {
       if (!(error is SessionExpiredException) || IsDisposed) return false;
-      question_ = null; state = null;
+      currentQuestion = null; state = null;
       Action expired = SessionExpired;
       if (expired != null) expired();
       Close(); return true;
@@ -376,8 +376,7 @@ namespace RalriVo {
         if(IsDisposed || Disposing) return;
         next.Enabled = false; while (options.Controls.Count > 0) options.Controls[0].Dispose();
         word.Text = "…"; question.Text = "正在出题…"; hint.Text = ""; speak.Enabled=false;
-        QuizQuestion q = await Task.Run(() => client.NextQuestion(token));
-        question_ = q;
+        currentQuestion = await Task.Run(() => client.NextQuestion(token));
       } catch (Exception error) {
         if (HandleSessionFailure(error) || IsDisposed) return;
         word.Text = "题目没有取到";
@@ -387,7 +386,7 @@ namespace RalriVo {
         return;
       }
       if (IsDisposed || Disposing) return;
-      ShowQuestion(question_); next.Enabled = true;
+      ShowQuestion(currentQuestion); next.Enabled = true;
     }
     void ShowFeedback(bool correct, string text, string wordToRead){
       feedbackStrip.Visible = true;
@@ -400,9 +399,9 @@ namespace RalriVo {
     }
 
     async Task Submit(string id, string spelled) {
-      if (question_ == null) return;
+      if (currentQuestion == null) return;
       next.Enabled = false;
-      string answer = id ?? spelled; QuizQuestion asked = question_; question_ = null;
+      string answer = id ?? spelled; QuizQuestion asked = currentQuestion; currentQuestion = null;
       QuizAnswerResult result;
       try {
         result = await Task.Run(() => client.AnswerQuestion(token, asked.token, answer));

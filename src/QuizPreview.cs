@@ -119,15 +119,15 @@ namespace RalriVo
             return 0;
         }
 
-        private static void ScaleFonts(System.Windows.Forms.Control control, float scale)
+        private static void ScaleFonts(Control control, float scale)
         {
             control.Font = new System.Drawing.Font(control.Font.FontFamily, control.Font.Size * scale, control.Font.Style);
-            foreach (System.Windows.Forms.Control child in control.Controls) ScaleFonts(child, scale);
+            foreach (Control child in control.Controls) ScaleFonts(child, scale);
         }
 
-        private static System.Windows.Forms.Control Field(QuizDialog dialog, string name)
+        private static Control Field(QuizDialog dialog, string name)
         {
-            return (System.Windows.Forms.Control)typeof(QuizDialog).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dialog);
+            return (Control)typeof(QuizDialog).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dialog);
         }
 
         private static void CheckLayout(QuizDialog dialog, int choices)
@@ -142,7 +142,7 @@ namespace RalriVo
                 {
                     if (control.Visible && control.Parent.ClientRectangle.Contains(control.Bounds))
                     {
-                        Control boundaryOwner = name == "next" || name == "rule" ? (Control)dialog : Field(dialog, "viewport");
+                        Control boundaryOwner = name == "next" || name == "rule" ? dialog : Field(dialog, "viewport");
                         var visible = boundaryOwner.RectangleToScreen(boundaryOwner.ClientRectangle);
                         var screen = control.RectangleToScreen(control.ClientRectangle);
                         if (screen.Left < visible.Left || screen.Right > visible.Right)
@@ -158,21 +158,21 @@ namespace RalriVo
                         throw new Exception(name + " caption clipped");
                 }
             }
-            var feedback = (Control)Field(dialog, "feedbackText");
+            var feedback = Field(dialog, "feedbackText");
             if (feedback.Bounds.IntersectsWith(Field(dialog, "readWord").Bounds))
                 throw new Exception("Feedback overlaps its read button");
             var feedbackSize = TextRenderer.MeasureText(feedback.Text, feedback.Font, new System.Drawing.Size(feedback.Width, int.MaxValue), TextFormatFlags.WordBreak);
             if (feedback.Visible && feedbackSize.Height > feedback.Height)
                 throw new Exception("Feedback text clipped");
-            var options = (Control)Field(dialog, "options");
+            var options = Field(dialog, "options");
             if (choices > 0 && options.Controls.Count != choices) throw new Exception("Missing choice");
             foreach (Control child in options.Controls)
                 if (!options.ClientRectangle.Contains(child.Bounds))
                     throw new Exception("Option clipped: " + child.Bounds + " in " + options.ClientRectangle);
-            var strip = (Control)Field(dialog, "feedbackStrip");
+            var strip = Field(dialog, "feedbackStrip");
             var bounds = strip.RectangleToScreen(strip.ClientRectangle);
-            var next = Field(dialog, "next").RectangleToScreen(((Control)Field(dialog, "next")).ClientRectangle);
-            var viewport = (Control)Field(dialog, "viewport");
+            var next = Field(dialog, "next").RectangleToScreen(Field(dialog, "next").ClientRectangle);
+            var viewport = Field(dialog, "viewport");
             bounds = System.Drawing.Rectangle.Intersect(bounds, viewport.RectangleToScreen(viewport.ClientRectangle));
             if (strip.Visible && bounds.IntersectsWith(next))
                 throw new Exception("Next overlaps feedback");

@@ -136,7 +136,7 @@ namespace RalriVo.Tests {
                     StandIn.SignIn(form, "alice");
                     var dialog = new QuizDialog((AccountClient)Ui.Call(form, "CurrentGameClient"), Ui.Get<AccountSession>(form, "accountSession").token, null);
                     dialog.Show();
-                    Ui.Until(() => Ui.Get<QuizQuestion>(dialog, "question_") != null, "a question");
+                    Ui.Until(() => Ui.Get<QuizQuestion>(dialog, "currentQuestion") != null, "a question");
                     var answer = (System.Threading.Tasks.Task)typeof(QuizDialog).GetMethod("Submit", BindingFlags.Instance | BindingFlags.NonPublic)
                         .Invoke(dialog, new object[] { "A", null });
                     dialog.Close();
