@@ -360,7 +360,7 @@ namespace RalriVo
         internal static bool OffersLauncherUpdate(Release release)
         {
             Version version;
-            return HasVerifiedLoginRoute(release) && release.launcher != null && Version.TryParse(release.launcher.version, out version) && version > new Version("1.4.30");
+            return HasVerifiedLoginRoute(release) && release.launcher != null && Version.TryParse(release.launcher.version, out version) && version > new Version(LauncherCore.AppVersion);
         }
 
         void SetLauncherUpdateOffer(LauncherUpdateClient.Update update)

@@ -38,10 +38,10 @@ namespace RalriVo
         /// </summary>
         internal Update Check(CancellationToken cancellationToken)
         {
-            using (var request = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+            using (var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
             {
-                request.CancelAfter(CheckTimeout);
-                var checkToken = request.Token;
+                deadline.CancelAfter(CheckTimeout);
+                var checkToken = deadline.Token;
                 try
                 {
                     var manifest = Fetch(Website + "downloads/launcher-release.json",
@@ -53,7 +53,7 @@ namespace RalriVo
                     if (legacy)
                     {
                         manifest = Fetch("https://privovex.example/mc-access/release.json",
-                            16 * 1024 * 1024, checkToken);
+                            LauncherCore.ManifestLimit, checkToken);
                     }
                     var signatureUrl = legacy
                         ? "https://privovex.example/mc-access/release.sig"
@@ -101,7 +101,7 @@ namespace RalriVo
             request.Timeout = timeout;
             request.ReadWriteTimeout = readTimeout;
             request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
-            request.UserAgent = "PrivovexLauncher/1.4.30";
+            request.UserAgent = "PrivovexLauncher/" + LauncherCore.AppVersion;
             return request;
         }
 
@@ -134,7 +134,7 @@ namespace RalriVo
             internal readonly long Size;
             internal readonly string Sha256;
             internal readonly Uri DownloadUrl;
-            private static readonly Version CurrentVersion = new Version("1.4.30");
+            private static readonly Version CurrentVersion = new Version(LauncherCore.AppVersion);
 
             private Update(Version version, long size, string hash, Uri url, byte[] raw, byte[] signature)
             {

@@ -118,7 +118,7 @@ namespace RalriVo
         {
             if (args.Length == 1 && args[0] == "--version")
             {
-                Console.WriteLine("1.4.30");
+                Console.WriteLine(LauncherCore.AppVersion);
                 return 0;
             }
             if (args.Length == 1 && args[0] == "--account-tunnel")
@@ -255,8 +255,8 @@ namespace RalriVo
                 link.SetWorkingDirectory(Path.GetDirectoryName(executable));
                 link.SetIconLocation(executable, 0);
                 ((System.Runtime.InteropServices.ComTypes.IPersistFile)shell).Save(temporaryPath, false);
-                // Do not overwrite or follow a path another process and
-                // equal directory that appeared while we were preparing it.
+                // Do not overwrite or follow a path that another process created
+                // in the same directory while we were preparing the link.
                 File.Move(temporaryPath, finalPath);
                 SHChangeNotify(0x00000002, 0x00000005, finalPath, IntPtr.Zero);
                 return true;

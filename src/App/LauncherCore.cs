@@ -49,13 +49,13 @@ public sealed class LauncherCore {
     internal string InstallManagedFirstGame(string directory, Release install, Action<ProgressInfo> progress, Action enterCommit, CancellationToken token) {
         return InstallManagedFirstGame(directory, install, PublicKey(), delegate(PackageInfo pkg, string zip, Action<ProgressInfo> report, CancellationToken cancel) { Download(ReleaseOrigin.GameInstall, pkg.url, zip, pkg.sha256, pkg.size, report, cancel); }, progress, enterCommit, token);
     }
-    private string InstallManagedFirstGame(string directory, Release install, string key, Action<PackageInfo, string, Action<ProgressInfo>, CancellationToken> take, Action<ProgressInfo> progress, Action enterCommit, CancellationToken token) {
+    private string InstallManagedFirstGame(string directory, Release install, string key, Action<PackageInfo, string, Action<ProgressInfo>, CancellationToken> download, Action<ProgressInfo> progress, Action enterCommit, CancellationToken token) {
         token.ThrowIfCancellationRequested();
         if (install == null || install.Origin != ReleaseOrigin.GameInstall) throw new FirstInstallUnavailable("暂时拿不到可玩的签名安装包。已下载的文件会保留。");
         install = VerifyRelease(install, key);
         var root = ValidateRoot(directory);
         // Fail before any transfer rather than finding after a long download that Windows cannot start the staged client.
-        if (!RegexDrivePath(root) || root.Length > 170) throw new FirstInstallUnavailable("请使用本机较短的游戏目录。");
+        if (!IsLocalDrivePath(root) || root.Length > 170) throw new FirstInstallUnavailable("请使用本机较短的游戏目录。");
         string identity, proof;
         using (var hash = SHA256.Create()) {
             identity = Hex(hash.ComputeHash(Encoding.UTF8.GetBytes(root.ToUpperInvariant())));
@@ -83,8 +83,8 @@ public sealed class LauncherCore {
             var stage = Resolve(work, "game");
             // Rebuild into a fresh sibling instead of overwriting a prepared tree in place.
             var target = preserved == null ? root : Resolve(parent, "mc-game-" + Guid.NewGuid().ToString("N").Substring(0, 12));
-            var native = Resolve(stage, ".update-stage");
-            if ((preserved != null && ExistsEntry(target)) || install.files.Any(f => Path.Combine(native, f.path).Length > 243 || Path.Combine(target, f.path).Length > 243)) throw new FirstInstallUnavailable("安装路径太长或已被占用，未修改原目录。");
+            var updateStage = Resolve(stage, ".update-stage");
+            if ((preserved != null && ExistsEntry(target)) || install.files.Any(f => Path.Combine(updateStage, f.path).Length > 243 || Path.Combine(target, f.path).Length > 243)) throw new FirstInstallUnavailable("安装路径太长或已被占用，未修改原目录。");
             var marker = Resolve(work, ".first-install-stage");
             if (!ExistsEntry(work)) { Directory.CreateDirectory(work); WriteNew(marker, Encoding.ASCII.GetBytes(proof)); }
             if (!File.Exists(marker) || new FileInfo(marker).Length != proof.Length || File.ReadAllText(marker, Encoding.ASCII) != proof) {
@@ -108,7 +108,7 @@ public sealed class LauncherCore {
                     Report(progress, "已复用 " + reused + " 个文件，正在准备剩余文件…", -1, 0, 0);
                 };
             }
-            SyncGameFiles(stage, install, key, take, progress, token, reuse);
+            SyncGameFiles(stage, install, key, download, progress, token, reuse);
             var loaded = LoadInstalled(stage, key);
             if (!loaded.Raw.SequenceEqual(install.Raw)) throw new InvalidDataException("安装结果与签名清单不一致。");
             token.ThrowIfCancellationRequested();
@@ -168,8 +168,8 @@ public sealed class LauncherCore {
             return File.Exists(Resolve(root, Marker)) || File.Exists(Resolve(root, ".installed-release.json")) || File.Exists(Resolve(root, ".installed-release.sig"));
         } catch (IOException) { return false; } catch (ArgumentException) { return false; }
     }
-    internal static string FirstInstallRoot(string target) { var root = ValidateRoot(target); if (root.Length > 170 || !RegexDrivePath(root)) throw new FirstInstallUnavailable("请选一个短一些的本机游戏目录。"); CheckEmptyInstallTarget(root); return root; }
-    private static bool RegexDrivePath(string root) { return root.Length > 3 && root[1] == ':' && root[2] == '\\' && Char.IsLetter(root[0]); }
+    internal static string FirstInstallRoot(string target) { var root = ValidateRoot(target); if (root.Length > 170 || !IsLocalDrivePath(root)) throw new FirstInstallUnavailable("请选一个短一些的本机游戏目录。"); CheckEmptyInstallTarget(root); return root; }
+    private static bool IsLocalDrivePath(string root) { return root.Length > 3 && root[1] == ':' && root[2] == '\\' && Char.IsLetter(root[0]); }
     private static bool ExistsEntry(string path) { try { File.GetAttributes(path); return true; } catch (FileNotFoundException) { return false; } catch (DirectoryNotFoundException) { return false; } }
     private static void CheckEmptyInstallTarget(string root) { RejectLinks(root); if (ExistsEntry(root) && (!Directory.Exists(root) || Directory.EnumerateFileSystemEntries(root).Any())) throw new FirstInstallUnavailable("首次安装请选择空文件夹。以前装过的游戏，请在设置里选原来的目录。"); }
     // Validate every signed source first. The returned plan has a stable identity that later work must pass back.
@@ -178,12 +178,12 @@ public sealed class LauncherCore {
         var key = PublicKey();
         using (var deadline = CancellationTokenSource.CreateLinkedTokenSource(token)) {
             deadline.CancelAfter(20000);
-            Func<string, int, byte[]> seed = delegate(string name, int limit) { return FetchSmall(ReleaseOrigin.SplitInstall, name, limit, PublicDiscoveryTimeout, deadline.Token); };
+            Func<string, int, byte[]> fetch = delegate(string name, int limit) { return FetchSmall(ReleaseOrigin.SplitInstall, name, limit, PublicDiscoveryTimeout, deadline.Token); };
             try {
-                var layout = seed(SplitLayoutPath, MaxLayout);
-                var signature = Detached(seed(SplitLayoutSignature, 8192));
+                var layout = fetch(SplitLayoutPath, MaxLayout);
+                var signature = Detached(fetch(SplitLayoutSignature, 8192));
                 RequireSplitLayout(current, ParseRelease(layout, signature, key, ReleaseOrigin.SplitInstall));
-                return VerifySplitInstall(current, layout, signature, seed(SplitPlanPath, MaxPlan), seed(SplitContractPath, 16384), Detached(seed(SplitContractSignature, 8192)), key);
+                return VerifySplitInstall(current, layout, signature, fetch(SplitPlanPath, MaxPlan), fetch(SplitContractPath, 16384), Detached(fetch(SplitContractSignature, 8192)), key);
             } catch (Exception e) when (deadline.IsCancellationRequested && (e is WebException || e is IOException)) {
                 // The deadline aborts a request or read in progress; that is the timeout, not a lost connection.
                 token.ThrowIfCancellationRequested();
@@ -260,20 +260,20 @@ public sealed class LauncherCore {
             var marker = Resolve(work, ".first-install-stage");
             if (!ExistsEntry(work)) { Directory.CreateDirectory(work); WriteNew(marker, Encoding.ASCII.GetBytes(proof)); }
             if (!File.Exists(marker) || new FileInfo(marker).Length != proof.Length || File.ReadAllText(marker, Encoding.ASCII) != proof) throw new FirstInstallUnavailable("首装临时目录未通过核对，未改动原目录。");
-            var assembly = Resolve(work, "staged-game"); if (files.Keys.Any(key => Path.Combine(assembly, key).Length > 243)) throw new FirstInstallUnavailable("请选择路径更短的游戏文件夹，再试一次。");
+            var stage = Resolve(work, "staged-game"); if (files.Keys.Any(key => Path.Combine(stage, key).Length > 243)) throw new FirstInstallUnavailable("请选择路径更短的游戏文件夹，再试一次。");
             var batch = PreparedSourceBatch.Download(work, job.Plan.PlanDigest, job.Plan.Vanilla.Values.Concat(new[] { job.Plan.Runtime }), open, delegate(long done, long total) { Report(progress, "正在从官方下载游戏文件…", (int)(done * 90 / Math.Max(1, total)), done, total); }, token, sourceMode);
-            Directory.CreateDirectory(assembly);
+            Directory.CreateDirectory(stage);
             // After the verified sources are cached, the signed layout defines the entire tree.
             Report(progress, "正在解包并校验游戏文件…", 91, known, known);
-            foreach (var item in job.Plan.Vanilla.OrderBy(p => p.Key, StringComparer.Ordinal)) { token.ThrowIfCancellationRequested(); using (var input = File.OpenRead(batch.Blobs[item.Value.Key])) CopyVerified(input, assembly, files[item.Key], token); }
-            ExtractSplitJava(batch.Blobs[job.Plan.Runtime.Key], assembly, files.Values.Where(f => f.path.StartsWith("runtime/", StringComparison.Ordinal)).ToArray(), token);
+            foreach (var item in job.Plan.Vanilla.OrderBy(p => p.Key, StringComparer.Ordinal)) { token.ThrowIfCancellationRequested(); using (var input = File.OpenRead(batch.Blobs[item.Value.Key])) CopyVerified(input, stage, files[item.Key], token); }
+            ExtractSplitJava(batch.Blobs[job.Plan.Runtime.Key], stage, files.Values.Where(f => f.path.StartsWith("runtime/", StringComparison.Ordinal)).ToArray(), token);
             // Keep the exact signed layout in the completed tree as its preparation record.
             var metadata = new Dictionary<string, byte[]>(StringComparer.Ordinal) { { PreparedManifest, job.Layout.Raw }, { PreparedSignature, Encoding.ASCII.GetBytes(Convert.ToBase64String(job.Layout.Signature)) } };
-            VerifyStagedTree(assembly, job.Layout.files, metadata, token);
+            VerifyStagedTree(stage, job.Layout.files, metadata, token);
             token.ThrowIfCancellationRequested(); if (enterCommit != null) enterCommit();
             token.ThrowIfCancellationRequested(); CheckEmptyInstallTarget(target);
-            foreach (var m in metadata) WriteOrMatch(Resolve(assembly, m.Key), m.Value);
-            PromoteFirstInstall(target, assembly, token); Report(progress, "游戏文件已装好。", 100, known, known);
+            foreach (var m in metadata) WriteOrMatch(Resolve(stage, m.Key), m.Value);
+            PromoteFirstInstall(target, stage, token); Report(progress, "游戏文件已装好。", 100, known, known);
             ClearFinishedSourceCache(batch, work, marker);
         } finally { scope.ReleaseMutex(); }
         }
@@ -586,7 +586,7 @@ public sealed class LauncherCore {
         }
         RejectLinks(root); return root;
     }
-    private static bool IsGameDownloadPath(string path) { return path != null && System.Text.RegularExpressions.Regex.IsMatch(path, "\\Agames/(?:[0-9]+\\.){1,3}[0-9]+/[0-9a-f]{64}\\.zip\\z"); }
+    private static bool IsGameDownloadPath(string path) { return path != null && Regex.IsMatch(path, "\\Agames/(?:[0-9]+\\.){1,3}[0-9]+/[0-9a-f]{64}\\.zip\\z"); }
     internal static HttpWebRequest Request(ReleaseOrigin origin, string relative) {
         SafeRelative(relative);
         string basePath;
@@ -672,7 +672,7 @@ public sealed class LauncherCore {
         token.ThrowIfCancellationRequested();
         var root = ValidateRoot(directory);
         var key = PublicKey();
-        var expected = System.IO.File.Exists(Resolve(root, PreparedManifest)) ? ReadPreparedFiles(root, key) : ReadLocalManifest(root, key);
+        var expected = File.Exists(Resolve(root, PreparedManifest)) ? ReadPreparedFiles(root, key) : ReadLocalManifest(root, key);
         CheckInstalledFiles(root, expected, progress, token, false);
     }
     private static Release ReadLocalManifest(string root, string publicKey) {
@@ -739,15 +739,15 @@ public sealed class LauncherCore {
             var written = new List<Tuple<string, string>>();
             try {
                 foreach (var name in new[] { ".installed-release.json", ".installed-release.sig" }) {
-                    var p = Resolve(root, name); string b = null;
-                    if (File.Exists(p)) { b = Resolve(backup, name); Directory.CreateDirectory(Path.GetDirectoryName(b)); File.Copy(p, b, false); }
-                    written.Add(Tuple.Create(p, b));
+                    var livePath = Resolve(root, name); string backupCopy = null;
+                    if (File.Exists(livePath)) { backupCopy = Resolve(backup, name); Directory.CreateDirectory(Path.GetDirectoryName(backupCopy)); File.Copy(livePath, backupCopy, false); }
+                    written.Add(Tuple.Create(livePath, backupCopy));
                 }
                 for (int i = 0; i < changed.Count; i++) {
-                    var file = changed[i]; var target = Resolve(root, file.path); string b = null;
+                    var file = changed[i]; var target = Resolve(root, file.path); string backupCopy = null;
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    if (File.Exists(target)) { b = Resolve(backup, file.path); Directory.CreateDirectory(Path.GetDirectoryName(b)); File.Copy(target, b, false); }
-                    written.Add(Tuple.Create(target, b)); var source = Resolve(stage, file.path);
+                    if (File.Exists(target)) { backupCopy = Resolve(backup, file.path); Directory.CreateDirectory(Path.GetDirectoryName(backupCopy)); File.Copy(target, backupCopy, false); }
+                    written.Add(Tuple.Create(target, backupCopy)); var source = Resolve(stage, file.path);
                     // File.Move throws for an already-existing destination in .NET Framework.
                     if (File.Exists(target)) File.Replace(source, target, null); else File.Move(source, target);
                     Report(progress, "正在应用已校验文件 " + (i + 1) + " / " + changed.Count, (i + 1) * 100 / Math.Max(1, changed.Count), 0, 0);
@@ -854,12 +854,12 @@ public sealed class LauncherCore {
     }
     public CloseGameResult ForceCloseGame(string directory) {
         var root = ValidateRoot(directory); var result = new CloseGameResult();
-        var immutableJava = Path.Combine(root, "runtime", "bin", "java.exe");
-        var immutableJavaw = Path.Combine(root, "runtime", "bin", "javaw.exe");
+        var expectedJava = Path.Combine(root, "runtime", "bin", "java.exe");
+        var expectedJavaw = Path.Combine(root, "runtime", "bin", "javaw.exe");
         foreach (var name in new[] { "java", "javaw" }) foreach (var process in Process.GetProcessesByName(name)) using (process) {
             bool managed = false;
             try {
-                string path = process.MainModule.FileName; managed = String.Equals(path, immutableJava, StringComparison.OrdinalIgnoreCase) || String.Equals(path, immutableJavaw, StringComparison.OrdinalIgnoreCase); if (!managed) continue;
+                string path = process.MainModule.FileName; managed = String.Equals(path, expectedJava, StringComparison.OrdinalIgnoreCase) || String.Equals(path, expectedJavaw, StringComparison.OrdinalIgnoreCase); if (!managed) continue;
                 IntPtr pinned = process.Handle; var startedUtc = process.StartTime.ToUniversalTime();
                 var details = ReadGameProcess(process.Id);
                 if (process.HasExited) continue;
@@ -907,7 +907,7 @@ public sealed class LauncherCore {
         if (launched.WaitForExit(1500)) { launched.WaitForExit(); var code = launched.ExitCode; writer.Dispose(); launched.Dispose(); throw new IOException("游戏启动后立即退出（代码 " + code + "）。启动日志：" + log + "。可先执行安装修复。"); }
         launched.Exited += delegate {
             // Drain the remaining output on a worker, then close the log and the process.
-            System.Threading.ThreadPool.QueueUserWorkItem(delegate {
+            ThreadPool.QueueUserWorkItem(delegate {
                 try { launched.WaitForExit(); }
                 finally { lock (logLock) writer.Dispose(); launched.Dispose(); }
             });

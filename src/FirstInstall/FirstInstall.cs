@@ -117,8 +117,8 @@ namespace RalriVo.FirstInstall {
 
     internal sealed class SourceCache {
         internal readonly string Root; private const int Block=64*1024; private static readonly byte[] Marker=System.Text.Encoding.ASCII.GetBytes("windows-first-install-source-cache-v1\n");
-        [StructLayout(LayoutKind.Sequential)] private struct FileInfoNative { internal uint Attributes,CreatedLow,CreatedHigh,OpenedLow,OpenedHigh,WrittenLow,WrittenHigh,Volume,SizeHigh,SizeLow,Links,FileIndexHigh,FileIndexLow; }
-        [DllImport("kernel32.dll",SetLastError=true)] private static extern bool GetFileInformationByHandle(SafeFileHandle handle,out FileInfoNative info);
+        [StructLayout(LayoutKind.Sequential)] private struct ByHandleFileInformation { internal uint Attributes,CreatedLow,CreatedHigh,AccessedLow,AccessedHigh,WrittenLow,WrittenHigh,VolumeSerialNumber,SizeHigh,SizeLow,Links,FileIndexHigh,FileIndexLow; }
+        [DllImport("kernel32.dll",SetLastError=true)] private static extern bool GetFileInformationByHandle(SafeFileHandle handle,out ByHandleFileInformation info);
         private SourceCache(string root) { Root=root; }
         internal static SourceCache Create(string localParent) {
             string parent=CheckedDirectory(localParent); string root=Path.Combine(parent,"mc-source-"+Guid.NewGuid().ToString("N").Substring(0,16));
@@ -206,7 +206,7 @@ namespace RalriVo.FirstInstall {
         private static void CheckFileAttributes(FileAttributes attributes) { if((attributes&(FileAttributes.Directory|FileAttributes.Device|FileAttributes.ReparsePoint))!=0) throw new InvalidDataException("Indirect or non-file staging entries are not accepted."); }
         private static FileStream OpenFile(string path,FileMode mode,FileAccess access,FileShare share) {
             if(mode!=FileMode.CreateNew) Present(path); FileStream stream=new FileStream(path,mode,access,share,Block);
-            try { FileInfoNative file; if(!GetFileInformationByHandle(stream.SafeFileHandle,out file)) throw new IOException("Cannot verify Windows staging file information."); CheckFileAttributes((FileAttributes)file.Attributes); if(file.Links!=1) throw new InvalidDataException("Hard-linked staging files are not accepted."); return stream; }
+            try { ByHandleFileInformation file; if(!GetFileInformationByHandle(stream.SafeFileHandle,out file)) throw new IOException("Cannot verify Windows staging file information."); CheckFileAttributes((FileAttributes)file.Attributes); if(file.Links!=1) throw new InvalidDataException("Hard-linked staging files are not accepted."); return stream; }
             catch { stream.Dispose(); throw; }
         }
     }

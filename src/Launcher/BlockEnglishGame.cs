@@ -28,7 +28,7 @@ namespace RalriVo {
             }
         }
 
-        private readonly LauncherCore files=new LauncherCore();
+        private readonly LauncherCore core=new LauncherCore();
         internal const string PreparedNotice=
             "文件已下载。点「完成安装」继续，已下载的文件会保留。";
         internal const string InstallNotice=
@@ -50,18 +50,18 @@ namespace RalriVo {
                 !LauncherCore.HasManagedInstallHistory(directory));
         }
         internal Release ReadRelease(CancellationToken token) {
-            return files.CheckRelease(token);
+            return core.CheckRelease(token);
         }
-        internal Release ReadInstallRelease(CancellationToken token){return files.CheckInstallRelease(token);}
+        internal Release ReadInstallRelease(CancellationToken token){return core.CheckInstallRelease(token);}
         internal bool IsRunning(string directory) {
-            return files.IsGameRunning(directory);
+            return core.IsGameRunning(directory);
         }
         internal CloseGameResult ForceClose(string directory) {
-            return files.ForceCloseGame(directory);
+            return core.ForceCloseGame(directory);
         }
         internal string InstallManaged(string directory,Release chosen,
                 Action<ProgressInfo> report,Action commit,CancellationToken token) {
-            return files.InstallManagedFirstGame(directory,chosen,report,commit,token);
+            return core.InstallManagedFirstGame(directory,chosen,report,commit,token);
         }
         internal void Verify(string directory,Action<ProgressInfo> report,CancellationToken token) {
             LauncherCore.VerifyInstalledFully(directory,report,token);
@@ -72,11 +72,11 @@ namespace RalriVo {
         }
         internal void Prepare(string directory,Release release,
                 Action<ProgressInfo> report,CancellationToken token) {
-            if(files.IsGameRunning(directory))
+            if(core.IsGameRunning(directory))
                 throw new InvalidOperationException(
                     "此目录的游戏正在运行，请先退出游戏再安装或启动。");
             token.ThrowIfCancellationRequested();
-            files.PrepareGame(directory,release,report,token);
+            core.PrepareGame(directory,release,report,token);
             token.ThrowIfCancellationRequested();
         }
         internal static bool IsRole(GameRole role) {
@@ -101,7 +101,7 @@ namespace RalriVo {
                 () => ReadAdmission(client,session),
                 owned => {
                     int port=client.StartTunnel(session,owned.id);
-                    return files.StartGame(options.GameDirectory,owned.name,
+                    return core.StartGame(options.GameDirectory,owned.name,
                         options.MemoryMb,options.Language,release,
                         "127.0.0.1:"+port,token);
                 },
