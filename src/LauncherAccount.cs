@@ -47,9 +47,9 @@ namespace RalriVo {
 										return AccountClient.CertificateMatches(cert, cfg.platform.certificateSha256);
 									})) {
 									tls.AuthenticateAsClient(cfg.platform.gatewayHost, null, SslProtocols.Tls12, false);
-									byte[] j = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new { ticket = ticket.ticket }));
-									byte[] len = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(j.Length));
-									tls.Write(len, 0, 4); tls.Write(j, 0, j.Length); tls.Flush();
+									byte[] payload = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new { ticket = ticket.ticket }));
+									byte[] len = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(payload.Length));
+									tls.Write(len, 0, 4); tls.Write(payload, 0, payload.Length); tls.Flush();
 									if (tls.ReadByte() != 1) throw new IOException("未获得角色连接许可。");
 									remote.ReceiveTimeout = 0; remote.SendTimeout = 0;
 									NetworkStream game = local.GetStream();
@@ -171,9 +171,9 @@ namespace RalriVo {
 			base.OnLayout(e);
 			if (description == null) return;
 			float scale = Height / (float)LayoutHeight;
-			int mark = (int)(34F * scale), text = (int)(44F * scale);
-			this.mark.SetBounds(0, 0, mark, mark);
-			brand.SetBounds(text, 0, Math.Max(0, Width - text), mark);
+			int markSize = (int)(34F * scale), textLeft = (int)(44F * scale);
+			mark.SetBounds(0, 0, markSize, markSize);
+			brand.SetBounds(textLeft, 0, Math.Max(0, Width - textLeft), markSize);
 			title.SetBounds(0, (int)(43F * scale), Width, (int)(40F * scale));
 			description.SetBounds(0, (int)(84F * scale), Width, (int)(28F * scale));
 		}
@@ -258,8 +258,8 @@ namespace RalriVo {
 			FormClosing += delegate(Object sender, FormClosingEventArgs e) {
 				if (Busy) e.Cancel = true;
 			};
-			Shown += delegate { Rectangle wa = Screen.FromControl(this).WorkingArea;
-				if (Height > wa.Height - 32) Height = wa.Height - 32; };
+			Shown += delegate { Rectangle workingArea = Screen.FromControl(this).WorkingArea;
+				if (Height > workingArea.Height - 32) Height = workingArea.Height - 32; };
 		}
 
 		protected void AddBody(Control control) {

@@ -21,8 +21,8 @@ namespace RalriVo
             bool enrolling = !singleEntry && enroll.Checked;
             bool legacySignIn = !singleEntry && legacy.Checked;
             bool keep = remember.Checked;
-            string movedRole = enrolling ? roleName.Text.Trim() : null;
-            if (enrolling && !WebsiteLoginClient.IsRoleName(movedRole))
+            string newRoleName = enrolling ? roleName.Text.Trim() : null;
+            if (enrolling && !WebsiteLoginClient.IsRoleName(newRoleName))
             {
                 SetStatus("请输入游戏角色名：1–16 位英文字母、数字或下划线。", true);
                 roleName.Focus();
@@ -80,8 +80,7 @@ namespace RalriVo
                     else if (link) purpose = SiteLoginAction.Link;
                     else if (singleEntry) purpose = SiteLoginAction.Enter;
                     else purpose = SiteLoginAction.Login;
-                    string character = movedRole;
-                    session = await ConfirmOnWebsiteAsync(client, purpose, keep, alias, secret, character,
+                    session = await ConfirmOnWebsiteAsync(client, purpose, keep, alias, secret, newRoleName,
                         openDefaultBrowser, operation);
                     if (session == null) return;
                 }

@@ -292,7 +292,7 @@ namespace RalriVo
         {
             Rectangle area = Screen.FromControl(this).WorkingArea;
             int maximum = area.Height - 32 - (Height - ClientSize.Height);
-            float factor = ((TableLayoutPanel)Controls[0]).RowStyles[0].Height / 114F;
+            float factor = ((TableLayoutPanel)Controls[0]).RowStyles[0].Height / AccountBrandHeader.LayoutHeight;
             ClientSize = new Size(ClientSize.Width,
                 Math.Min(maximum, (int)Math.Ceiling(height * factor)));
             // Growing downward can leave a dialog opened in the corner with

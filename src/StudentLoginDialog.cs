@@ -43,12 +43,12 @@ namespace RalriVo {
         internal void SetFirstUse(bool value) {
             if (Busy) { return; } first = value && allowRegistration; repeatRow.Visible = first;
             var loginButton = (ChromeButton)loginMode; var firstButton = (ChromeButton)firstMode; loginButton.Tone = ChromeTone.Quiet; firstButton.Tone = ChromeTone.Quiet;
-            ((ChromeButton)loginMode).Chosen = !first; ((ChromeButton)firstMode).Chosen = first;
+            loginButton.Chosen = !first; firstButton.Chosen = first;
             Header.SetCopy(first ? "设置密码，绑定角色" : "登录你的账号", first ? "用原账号名完成首次绑定，继续原来的角色。" : "使用原账号名，继续你的角色资料。");
             Submit.Text = first ? "设置密码并绑定" : "登录账号";
-            var scale = ((TableLayoutPanel)Controls[0]).RowStyles[0].Height / 114f;
-            var wa = Screen.FromControl(this).WorkingArea;
-            ClientSize = new Size(ClientSize.Width, Math.Min(wa.Height - 32 - (Height - ClientSize.Height), (int)Math.Ceiling((first ? 660 : 580) * scale)));
+            var scale = ((TableLayoutPanel)Controls[0]).RowStyles[0].Height / AccountBrandHeader.LayoutHeight;
+            var workingArea = Screen.FromControl(this).WorkingArea;
+            ClientSize = new Size(ClientSize.Width, Math.Min(workingArea.Height - 32 - (Height - ClientSize.Height), (int)Math.Ceiling((first ? 660 : 580) * scale)));
             SetStatus(!allowRegistration ? "请使用已绑定的账号。首次绑定请在局域网完成。" : first ? "密码至少 6 位；已绑定的账号请切回“已有账号”。" : "第一次使用请选择“首次使用”，设置自己的密码。");
         }
 

@@ -98,12 +98,12 @@ namespace RalriVo {
 			Dictionary<string, object> start = Post("start", request, cancellation,
 				action == SiteLoginAction.Platform);
 			string requestId = Text(start, "request_id");
-			string requestCode = Text(start, "confirm_code");
+			string confirmCode = Text(start, "confirm_code");
 			if (start.Count != 2 || !IsLowerHex(requestId, 32)
-					|| !Regex.IsMatch(requestCode ?? "", "\\A[23456789ABCDEFGHJKLMNPQRSTUVWXYZ]{8}\\z")) {
+					|| !Regex.IsMatch(confirmCode ?? "", "\\A[23456789ABCDEFGHJKLMNPQRSTUVWXYZ]{8}\\z")) {
 				throw new IOException("没拿到登录码，请重试。");
 			}
-			return new Pairing(this, requestId, requestCode, verifier, challenge, siteAction, age, roleName);
+			return new Pairing(this, requestId, confirmCode, verifier, challenge, siteAction, age, roleName);
 		}
 
 		internal AccountSession Complete(Pairing pairing, AccountClient account,
