@@ -27,8 +27,8 @@ namespace RalriVo
                 AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 ColumnCount = 1,
-                Margin = System.Windows.Forms.Padding.Empty,
-                Padding = new System.Windows.Forms.Padding(3, 6, 3, 6)
+                Margin = Padding.Empty,
+                Padding = new Padding(3, 6, 3, 6)
             };
             bubbleMenu = new ContextMenuStrip();
             AutoScroll = true;
@@ -71,7 +71,7 @@ namespace RalriVo
                 foreach (FriendMessage message in messages)
                 {
                     int row = rows.RowCount++;
-                    var bubble = new MessageBubble(message, friend, Font) { Dock = DockStyle.Fill, Margin = System.Windows.Forms.Padding.Empty, ContextMenuStrip = bubbleMenu };
+                    var bubble = new MessageBubble(message, friend, Font) { Dock = DockStyle.Fill, Margin = Padding.Empty, ContextMenuStrip = bubbleMenu };
                     rows.RowStyles.Add(new RowStyle(SizeType.Absolute, 58f));
                     rows.Controls.Add(bubble, 0, row);
                 }
@@ -141,8 +141,8 @@ namespace RalriVo
 
             private Size Measure(Graphics g, int width)
             {
-                int h = LauncherChrome.Dip(g, 12f);
-                int bubbleTextWidth = Math.Max(60, width * 4 / 5 - h * 2);
+                int pad = LauncherChrome.Dip(g, 12f);
+                int bubbleTextWidth = Math.Max(60, width * 4 / 5 - pad * 2);
                 Size body = TextRenderer.MeasureText(g, Text, Font, new Size(bubbleTextWidth, int.MaxValue), BodyFlags);
                 body.Width = Math.Max(LauncherChrome.Dip(g, 66f), Math.Min(body.Width, bubbleTextWidth));
                 return body;

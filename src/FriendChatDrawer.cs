@@ -91,13 +91,13 @@ namespace RalriVo {
         FriendMessage message;
         return recent.TryGetValue(contact.thread, out message) ? message.body : "";
       };
-      peers.SelectedIndexChanged += (param0, param1) => {
+      peers.SelectedIndexChanged += (_, _) => {
         if (!updating) ChangeConversation(peers.SelectedItem as FriendContact, true);
       };
       group.Controls.Add(peers, 0, 1);
       ChromeButton manage = SocialChrome.Button("manageFriendsButton", "添加好友",
         ChromeTone.Text, ChromeGlyph.PlayerAdd);
-      manage.Click += (param0, param1) => addFriend();
+      manage.Click += (_, _) => addFriend();
       group.Controls.Add(manage, 0, 2);
       Controls.Add(group, 0, 0);
 
@@ -124,17 +124,17 @@ namespace RalriVo {
       empty.AutoEllipsis = false;
       transcript.Controls.Add(empty);
       conversation.Controls.Add(transcript, 0, 1);
-      latest.Click += (param0, param1) => {
+      latest.Click += (_, _) => {
         history.MoveToEnd();
         UpdateControls();
         RefreshCurrent();
       };
-      history.PositionChanged += (param0, param1) => UpdateControls();
+      history.PositionChanged += (_, _) => UpdateControls();
       conversation.Controls.Add(latest, 0, 2);
       status.Name = "friendChatStatus";
       conversation.Controls.Add(status, 0, 3);
       compose = SocialChrome.Grid(new[] { -1, 90 }, new[] { -1 });
-      input.TextChanged += (param0, param1) => UpdateControls();
+      input.TextChanged += (_, _) => UpdateControls();
       input.KeyDown += async (sender, e) => {
         if (e.KeyCode != Keys.Return || e.Modifiers != Keys.None || input.Composing) {
           return;
@@ -144,7 +144,7 @@ namespace RalriVo {
       };
       compose.Controls.Add(SocialChrome.Field(input, new Padding(0, 4, 8, 4)), 0, 0);
       send.Margin = new Padding(0, 4, 0, 4);
-      send.Click += async (param0, param1) => {
+      send.Click += async (_, _) => {
         await SendAsync();
       };
       compose.Controls.Add(send, 1, 0);
@@ -152,10 +152,10 @@ namespace RalriVo {
       pane.Controls.Add(conversation);
       Controls.Add(pane, 1, 0);
 
-      poll.Tick += async (param0, param1) => { await RefreshAsync(); };
-      VisibleChanged += (param0, param1) => UpdatePolling();
-      EnabledChanged += (param0, param1) => UpdatePolling();
-      Disposed += (param0, param1) => {
+      poll.Tick += async (_, _) => { await RefreshAsync(); };
+      VisibleChanged += (_, _) => UpdatePolling();
+      EnabledChanged += (_, _) => UpdatePolling();
+      Disposed += (_, _) => {
         poll.Dispose();
         EndConversation(false);
       };
@@ -384,11 +384,11 @@ namespace RalriVo {
     void UpdateControls() {
       if (IsDisposed || Disposing || compose == null) return;
       bool selected = active != null;
-      bool read = selected && client != null && !active.Sending;
+      bool canCompose = selected && client != null && !active.Sending;
       peers.Enabled = contacts.Length > 0 && (!selected || !active.Sending);
       compose.Visible = selected;
-      input.Enabled = read;
-      send.Enabled = read && !string.IsNullOrWhiteSpace(input.Text);
+      input.Enabled = canCompose;
+      send.Enabled = canCompose && !string.IsNullOrWhiteSpace(input.Text);
       conversation.RowStyles[4].Height = selected ? 47 : 0;
       history.Visible = selected && history.MessageCount > 0;
       empty.Visible = !history.Visible;
@@ -425,7 +425,7 @@ namespace RalriVo {
             empty.Visible = false;
             history.Visible = true;
             history.Append(room.Contact.DisplayName, result.items);
-            room.WebMessages.AddRange(result.items.Select(row => (object)new {
+            room.WebMessages.AddRange(result.items.Select(row => new {
               id = row.id.ToString(CultureInfo.InvariantCulture),
               body = row.body,
               incoming = row.incoming,
@@ -500,10 +500,8 @@ namespace RalriVo {
       CancellationToken cancellation = room.Lifetime.Token;
       room.Sending = true;
       Notice("正在发送…");
-      Action attempt = null;
       try {
-        attempt = () => api.SendFriendChat(thread, body, nonce, token, cancellation);
-        await System.Threading.Tasks.Task.Run(attempt);
+        await System.Threading.Tasks.Task.Run(() => api.SendFriendChat(thread, body, nonce, token, cancellation));
         if (!IsCurrent(room, account, token)) return;
         input.Clear();
         room.Draft = room.Nonce = null;

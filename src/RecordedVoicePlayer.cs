@@ -11,7 +11,7 @@ namespace RalriVo
     internal sealed class RecordedVoicePlayer : IDisposable
     {
         [DllImport("winmm.dll", CharSet = CharSet.Auto)]
-        private static extern int mciSendString(string command, StringBuilder buffer, int length, IntPtr zero);
+        private static extern int mciSendString(string command, StringBuilder buffer, int length, IntPtr callback);
 
         private readonly Func<string, int> command;
         private readonly object gate = new object();

@@ -83,8 +83,7 @@ namespace RalriVo {
             row.Margin = new Padding(0, 0, 0, 10);
             row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 65F));
             row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 35F));
-            Label text = AccountDialogStyle.Label(label, false);
-            row.Controls.Add(text, 0, 0);
+            row.Controls.Add(AccountDialogStyle.Label(label, false), 0, 0);
             NumericUpDown input = new NumericUpDown();
             input.Minimum = min;
             input.Maximum = max;

@@ -1,6 +1,6 @@
 // 鼓捣启动器的游戏库、好友和消息页面。由 SocialWebView 在 WebView2 里加载：
 // 收到 LauncherForm.PostSocialState 的 "state" 就整页按它重画，发出的动作由
-// Program.cs OnSocialMessage 和 LauncherForm.2.cs HandleLibraryCommandAsync 处理。
+// LauncherForm.Social.cs OnSocialMessage 和 LauncherForm.Library.cs HandleLibraryCommandAsync 处理。
 (function () {
   "use strict";
   var webview = window.chrome.webview;
