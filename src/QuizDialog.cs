@@ -235,8 +235,8 @@ namespace RalriVo {
       if (q.type == "spell") {
         word.Text = "拼一拼"; question.Text = q.prompt;
       } else {
-        string before = q.prompt == null ? "" : q.prompt.Replace("「", "").Replace("」", "").Replace("\"", "").Replace("\"", "");
-        int at = before == null ? -1 : before.IndexOf("的中文意思是哪一个");
+        string before = q.prompt == null ? "" : q.prompt.Replace("「", "").Replace("」", "").Replace("\"", "");
+        int at = before.IndexOf("的中文意思是哪一个");
         word.Text = at > 0 ? before.Substring(0, at) : before;
         question.Text = "的中文意思是哪一个？";
       }
